@@ -233,6 +233,7 @@ namespace CalvaVan.WindowsMobile
                 throw new System.ComponentModel.Win32Exception(result, "ConnMgrReleaseConnection()");
             }
         }
+        [StructLayout(LayoutKind.Sequential)]
         class CONNMGR_CONNECTIONINFO
         {
             /// <summary>

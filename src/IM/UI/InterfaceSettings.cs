@@ -193,7 +193,7 @@ namespace CalvaVan.IM.UI
 		/// Gets or sets the last presence status.
 		/// </summary>
 		/// <value>The last presence.</value>
-		public Presence LastPresence { get; set; }
+		public Presence LastPresence { get { return m_lastPresence; } set { m_lastPresence = value; } }
 
 		/// <summary>
 		/// Gets or sets the quick text that the user has entered

@@ -627,6 +627,7 @@ namespace CalvaVan.IM.UI
 				Client.Server = Program.Account.Jid.Server;
 				Client.RegisterAccount = Program.Account.RegisterThis;
 				Client.ConnectServer = string.IsNullOrEmpty(serverString) ? null : serverString;
+				Client.Port = Program.Account.ConnectPort;
 				Client.Password = Program.Account.Password;
 				Client.Resource = Program.Account.Resource;
 				Client.Priority = Program.Account.Priority;
@@ -1043,7 +1044,8 @@ namespace CalvaVan.IM.UI
 			Conference,
 			Connecting,
 			Typing,
-			Paused
+			Paused,
+			SmallConference
 		}
 
 		/// <summary>

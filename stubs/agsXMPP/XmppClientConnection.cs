@@ -1,0 +1,601 @@
+// Stands in for agsXMPP (the XMPP library): the client connection. Reads the stream on its own
+// thread and raises every event there.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using agsXMPP.Factory;
+using agsXMPP.Xml.Dom;
+using agsXMPP.protocol.client;
+using agsXMPP.protocol.iq.register;
+using agsXMPP.protocol.iq.roster;
+
+namespace agsXMPP
+{
+	public class XmppClientConnection
+	{
+		private readonly object m_writeLock = new object();
+		private TcpClient m_client;
+		private Stream m_stream;
+		private Timer m_keepAliveTimer;
+		private volatile bool m_closing;
+		private bool m_registerDone;
+		private bool m_eof;
+		private Decoder m_decoder;
+		private XmppConnectionState m_state;
+		private string m_clientFirst;
+		private string m_scramNonce;
+		private byte[] m_scramSalted;
+		private bool m_sessionNeeded;
+
+		public XmppClientConnection()
+		{
+			Port = 5222;
+			Resource = "agsXMPP";
+			KeepAlive = true;
+			KeepAliveInterval = 120;
+			AutoResolveConnectServer = true;
+			AutoRoster = true;
+			AutoPresence = true;
+			Show = ShowType.NONE;
+			IqGrabber = new IqGrabber(this);
+			RosterManager = new RosterManager(this);
+			PresenceManager = new PresenceManager(this);
+		}
+
+		public XmppClientConnection(string server) : this()
+		{
+			Server = server;
+		}
+
+		#region Properties
+		public string Username { get; set; }
+		public string Password { get; set; }
+		public string Server { get; set; }
+		/// <summary>The host to connect to; null means Server.</summary>
+		public string ConnectServer { get; set; }
+		public int Port { get; set; }
+		public string Resource { get; set; }
+		public int Priority { get; set; }
+		/// <summary>Show and Status go with Priority into SendMyPresence.</summary>
+		public ShowType Show { get; set; }
+		public string Status { get; set; }
+		/// <summary>Registers Username/Password in band (XEP-0077) before logging in.</summary>
+		public bool RegisterAccount { get; set; }
+		public bool KeepAlive { get; set; }
+		/// <summary>Seconds between the whitespace keep-alives.</summary>
+		public int KeepAliveInterval { get; set; }
+		/// <summary>Kept for the library's shape; SRV lookup is not done.</summary>
+		public bool AutoResolveConnectServer { get; set; }
+		/// <summary>Request the roster after login (default true).</summary>
+		public bool AutoRoster { get; set; }
+		/// <summary>Send SendMyPresence after the roster (or after login without AutoRoster); default true.</summary>
+		public bool AutoPresence { get; set; }
+		/// <summary>The full JID; the server's bound JID once logged in.</summary>
+		public Jid MyJID { get; set; }
+		public string StreamId { get; private set; }
+		public bool Authenticated { get; private set; }
+		public IqGrabber IqGrabber { get; private set; }
+		public RosterManager RosterManager { get; private set; }
+		public PresenceManager PresenceManager { get; private set; }
+
+		public XmppConnectionState XmppConnectionState
+		{
+			get { return m_state; }
+		}
+
+		private void SetState(XmppConnectionState state)
+		{
+			if (m_state != state) {
+				m_state = state;
+				if (OnXmppConnectionStateChanged != null) {
+					OnXmppConnectionStateChanged(this, state);
+				}
+			}
+		}
+		#endregion
+
+		#region Events
+		public event ObjectHandler OnLogin;
+		public event XmppElementHandler OnAuthError;
+		public event ObjectHandler OnRegistered;
+		public event XmppElementHandler OnRegisterError;
+		public event ObjectHandler OnPasswordChanged;
+		public event MessageHandler OnMessage;
+		public event PresenceHandler OnPresence;
+		public event IqHandler OnIq;
+		public event ObjectHandler OnRosterStart;
+		public event RosterHandler OnRosterItem;
+		public event ObjectHandler OnRosterEnd;
+		/// <summary>Raw text as read from the socket.</summary>
+		public event XmlHandler OnReadXml;
+		/// <summary>Raw text as written to the socket.</summary>
+		public event XmlHandler OnWriteXml;
+		/// <summary>Raised once the socket is closed (only when it had been connected).</summary>
+		public event ObjectHandler OnClose;
+		/// <summary>Exceptions other than socket errors, including those of event handlers.</summary>
+		public event ErrorHandler OnError;
+		public event ErrorHandler OnSocketError;
+		public event XmppElementHandler OnStreamError;
+		public event XmppConnectionStateHandler OnXmppConnectionStateChanged;
+		#endregion
+
+		#region Open and close
+		public void Open(string username, string password)
+		{
+			Username = username;
+			Password = password;
+			Open();
+		}
+
+		public void Open(string username, string password, string resource)
+		{
+			Resource = resource;
+			Open(username, password);
+		}
+
+		public void Open(string username, string password, string resource, int priority)
+		{
+			Priority = priority;
+			Open(username, password, resource);
+		}
+
+		/// <summary>Connects and logs in on a background thread; OnLogin tells when it is done.</summary>
+		public void Open()
+		{
+			if (m_state != XmppConnectionState.Disconnected) {
+				return;
+			}
+			m_closing = false;
+			m_registerDone = !RegisterAccount;
+			Authenticated = false;
+			MyJID = new Jid(Username, Server, Resource);
+			m_client = new TcpClient();
+			SetState(XmppConnectionState.Connecting);
+			Thread thread = new Thread(Run);
+			thread.IsBackground = true;
+			thread.Name = "XMPP reader";
+			thread.Start(m_client);
+		}
+
+		/// <summary>Ends the stream and closes the socket; OnClose follows on the reader thread.</summary>
+		public void Close()
+		{
+			TcpClient client = m_client;
+			if (client == null || m_closing) {
+				return;
+			}
+			m_closing = true;
+			try {
+				if (m_stream != null) {
+					Send("</stream:stream>");
+					client.Client.Shutdown(SocketShutdown.Send);
+					new Timer(o => client.Close(), null, 3000, Timeout.Infinite);
+					return;
+				}
+			} catch (Exception) {
+			}
+			client.Close();
+		}
+
+		private void Run(object state)
+		{
+			TcpClient client = (TcpClient)state;
+			bool connected = false;
+			try {
+				client.Connect(string.IsNullOrEmpty(ConnectServer) ? Server : ConnectServer, Port);
+				connected = true;
+				m_eof = false;
+				m_decoder = Encoding.UTF8.GetDecoder();
+				m_stream = new LoggingStream(this, client.GetStream());
+				SetState(XmppConnectionState.Connected);
+				while (ReadStream()) {
+				}
+			} catch (Exception ex) {
+				if (!m_closing && !m_eof) {
+					if (ex is IOException || ex is SocketException || ex is ObjectDisposedException) {
+						FireError(OnSocketError, ex);
+					} else {
+						FireError(OnError, ex);
+					}
+				}
+			} finally {
+				if (m_keepAliveTimer != null) {
+					m_keepAliveTimer.Dispose();
+					m_keepAliveTimer = null;
+				}
+				lock (m_writeLock) {
+					m_stream = null;
+				}
+				client.Close();
+				m_client = null;
+				Authenticated = false;
+				SetState(XmppConnectionState.Disconnected);
+				if (connected && OnClose != null) {
+					OnClose(this);
+				}
+			}
+		}
+
+		private void FireError(ErrorHandler handler, Exception ex)
+		{
+			if (handler != null) {
+				handler(this, ex);
+			}
+		}
+
+		/// <summary>Counts and logs what the XML reader takes from the socket.</summary>
+		private class LoggingStream : Stream
+		{
+			private XmppClientConnection m_owner;
+			private Stream m_inner;
+
+			public LoggingStream(XmppClientConnection owner, Stream inner)
+			{
+				m_owner = owner;
+				m_inner = inner;
+			}
+
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				int n = m_inner.Read(buffer, offset, count);
+				if (n == 0) {
+					m_owner.m_eof = true;
+				} else if (m_owner.OnReadXml != null) {
+					char[] chars = new char[n];
+					int c = m_owner.m_decoder.GetChars(buffer, offset, n, chars, 0);
+					m_owner.OnReadXml(m_owner, new string(chars, 0, c));
+				}
+				return n;
+			}
+
+			public override void Write(byte[] buffer, int offset, int count)
+			{
+				m_inner.Write(buffer, offset, count);
+			}
+
+			public override bool CanRead { get { return true; } }
+			public override bool CanSeek { get { return false; } }
+			public override bool CanWrite { get { return true; } }
+			public override long Length { get { throw new NotSupportedException(); } }
+			public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+			public override void Flush() { m_inner.Flush(); }
+			public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+			public override void SetLength(long value) { throw new NotSupportedException(); }
+		}
+
+		/// <summary>Sends the stream header and reads that stream, building each top-level element
+		/// through the ElementFactory. True when the stream restarts (after SASL success).</summary>
+		private bool ReadStream()
+		{
+			Send("<?xml version='1.0'?><stream:stream to='" + Server + "' xmlns='jabber:client' xmlns:stream='http://etherx.jabber.org/streams' version='1.0'>");
+			XmlReaderSettings settings = new XmlReaderSettings();
+			settings.DtdProcessing = DtdProcessing.Prohibit;
+			settings.CheckCharacters = false;
+			settings.IgnoreComments = true;
+			Stack<Element> open = new Stack<Element>();
+			using (XmlReader reader = XmlReader.Create(m_stream, settings)) {
+				while (reader.Read()) {
+					switch (reader.NodeType) {
+						case XmlNodeType.Element:
+							if (reader.Depth == 0) {
+								StreamId = reader.GetAttribute("id");
+								break;
+							}
+							Element parent = open.Count == 0 ? null : open.Peek();
+							Element e = ElementFactory.GetElement(reader.Prefix, reader.LocalName, reader.NamespaceURI);
+							bool empty = reader.IsEmptyElement;
+							if (parent == null || parent.Namespace != reader.NamespaceURI) {
+								e.Namespace = reader.NamespaceURI;
+							}
+							while (reader.MoveToNextAttribute()) {
+								if (reader.Prefix != "xmlns" && reader.Name != "xmlns") {
+									e.SetAttribute(reader.Name, reader.Value);
+								}
+							}
+							if (parent != null) {
+								parent.AddChild(e);
+							} else if (empty && Dispatch(e)) {
+								return true;
+							}
+							if (!empty) {
+								open.Push(e);
+							}
+							break;
+						case XmlNodeType.Text:
+						case XmlNodeType.CDATA:
+						case XmlNodeType.Whitespace:
+						case XmlNodeType.SignificantWhitespace:
+							if (open.Count > 0) {
+								open.Peek().Value += reader.Value;
+							}
+							break;
+						case XmlNodeType.EndElement:
+							if (open.Count == 0) {
+								return false;
+							}
+							Element done = open.Pop();
+							if (open.Count == 0 && Dispatch(done)) {
+								return true;
+							}
+							break;
+					}
+				}
+			}
+			return false;
+		}
+		#endregion
+
+		#region Stream handling
+		/// <summary>Handles one top-level element; true when the stream must restart.</summary>
+		private bool Dispatch(Element e)
+		{
+			try {
+				if (e.Namespace == Uri.STREAM) {
+					if (e.TagName == "features") {
+						OnFeatures(e);
+					} else if (e.TagName == "error" && OnStreamError != null) {
+						OnStreamError(this, e);
+					}
+				} else if (e.Namespace == Uri.SASL) {
+					return OnSasl(e);
+				} else if (e is IQ) {
+					IQ iq = (IQ)e;
+					IqGrabber.Handle(iq);
+					if (OnIq != null) {
+						OnIq(this, iq);
+					}
+					if (iq.Query is Roster && (iq.Type == IqType.result || iq.Type == IqType.set)) {
+						OnRosterIq(iq);
+					}
+				} else if (e is Message) {
+					if (OnMessage != null) {
+						OnMessage(this, (Message)e);
+					}
+				} else if (e is Presence) {
+					if (OnPresence != null) {
+						OnPresence(this, (Presence)e);
+					}
+				}
+			} catch (Exception ex) {
+				FireError(OnError, ex);
+			}
+			return false;
+		}
+
+		private void OnFeatures(Element features)
+		{
+			if (!Authenticated) {
+				if (!m_registerDone) {
+					m_registerDone = true;
+					SetState(XmppConnectionState.Registering);
+					RegisterIq iq = new RegisterIq(IqType.set);
+					iq.Query.Username = Username;
+					iq.Query.Password = Password;
+					IqGrabber.SendIq(iq, OnRegisterResult, features);
+				} else {
+					StartSasl(features);
+				}
+				return;
+			}
+			if (features.SelectSingleElement("bind", Uri.BIND) != null) {
+				Element session = features.SelectSingleElement("session", Uri.SESSION);
+				m_sessionNeeded = session != null && !session.HasTag("optional");
+				SetState(XmppConnectionState.Binding);
+				IQ iq = new IQ(IqType.set);
+				Element bind = new Element("bind", null, Uri.BIND);
+				bind.SetTag("resource", Resource);
+				iq.AddChild(bind);
+				IqGrabber.SendIq(iq, OnBindResult, null);
+			}
+		}
+
+		private void OnRegisterResult(object sender, IQ iq, object features)
+		{
+			if (iq.Type == IqType.result) {
+				SetState(XmppConnectionState.Registered);
+				if (OnRegistered != null) {
+					OnRegistered(this);
+				}
+			} else if (OnRegisterError != null) {
+				OnRegisterError(this, iq);
+			}
+			// The login goes on either way: an account that already exists still logs in.
+			StartSasl((Element)features);
+		}
+
+		/// <summary>SASL SCRAM-SHA-1 when the server offers it, else PLAIN.</summary>
+		private void StartSasl(Element features)
+		{
+			SetState(XmppConnectionState.Authenticating);
+			Element mechanisms = features.SelectSingleElement("mechanisms", Uri.SASL);
+			bool scram = mechanisms != null && mechanisms.SelectElements("mechanism").Exists(m => m.Value == "SCRAM-SHA-1");
+			Element auth = new Element("auth", null, Uri.SASL);
+			string message;
+			if (scram) {
+				auth.SetAttribute("mechanism", "SCRAM-SHA-1");
+				m_scramNonce = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).TrimEnd('=');
+				m_clientFirst = "n=" + Username.Replace("=", "=3D").Replace(",", "=2C") + ",r=" + m_scramNonce;
+				message = "n,," + m_clientFirst;
+			} else {
+				auth.SetAttribute("mechanism", "PLAIN");
+				message = "\0" + Username + "\0" + Password;
+			}
+			auth.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(message));
+			Send(auth);
+		}
+
+		private bool OnSasl(Element e)
+		{
+			switch (e.TagName) {
+				case "challenge":
+					Element response = new Element("response", null, Uri.SASL);
+					response.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(ScramFinal(Encoding.UTF8.GetString(Convert.FromBase64String(e.Value)))));
+					Send(response);
+					break;
+				case "success":
+					Authenticated = true;
+					SetState(XmppConnectionState.Authenticated);
+					return true;
+				case "failure":
+					if (OnAuthError != null) {
+						OnAuthError(this, e);
+					}
+					Close();
+					break;
+			}
+			return false;
+		}
+
+		/// <summary>The client-final-message of SCRAM-SHA-1 (RFC 5802) for the server-first-message.</summary>
+		private string ScramFinal(string serverFirst)
+		{
+			Dictionary<char, string> parts = new Dictionary<char, string>();
+			foreach (string part in serverFirst.Split(',')) {
+				if (part.Length > 1 && part[1] == '=') {
+					parts[part[0]] = part.Substring(2);
+				}
+			}
+			string final = "c=biws,r=" + parts['r'];
+			using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(Password), Convert.FromBase64String(parts['s']), int.Parse(parts['i']))) {
+				m_scramSalted = pbkdf2.GetBytes(20);
+			}
+			byte[] clientKey = new HMACSHA1(m_scramSalted).ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
+			byte[] storedKey = new SHA1Managed().ComputeHash(clientKey);
+			byte[] signature = new HMACSHA1(storedKey).ComputeHash(Encoding.UTF8.GetBytes(m_clientFirst + "," + serverFirst + "," + final));
+			for (int i = 0; i < clientKey.Length; i++) {
+				clientKey[i] ^= signature[i];
+			}
+			return final + ",p=" + Convert.ToBase64String(clientKey);
+		}
+
+		private void OnBindResult(object sender, IQ iq, object data)
+		{
+			if (iq.Type != IqType.result) {
+				FireError(OnError, new InvalidOperationException("Resource binding failed: " + iq));
+				Close();
+				return;
+			}
+			string jid = iq.SelectSingleElement("bind", Uri.BIND).GetTag("jid");
+			if (jid != null) {
+				MyJID = new Jid(jid);
+			}
+			SetState(XmppConnectionState.Binded);
+			if (m_sessionNeeded) {
+				SetState(XmppConnectionState.StartSession);
+				IQ session = new IQ(IqType.set);
+				session.AddChild(new Element("session", null, Uri.SESSION));
+				IqGrabber.SendIq(session, OnSessionResult, null);
+			} else {
+				OnSessionResult(this, null, null);
+			}
+		}
+
+		private void OnSessionResult(object sender, IQ iq, object data)
+		{
+			SetState(XmppConnectionState.SessionStarted);
+			if (KeepAlive && KeepAliveInterval > 0) {
+				m_keepAliveTimer = new Timer(SendKeepAlive, null, KeepAliveInterval * 1000, KeepAliveInterval * 1000);
+			}
+			if (OnLogin != null) {
+				OnLogin(this);
+			}
+			if (AutoRoster) {
+				RequestRoster();
+			} else if (AutoPresence) {
+				SendMyPresence();
+			}
+		}
+
+		private void SendKeepAlive(object state)
+		{
+			try {
+				Send(" ");
+			} catch (Exception) {
+			}
+		}
+
+		private void OnRosterIq(IQ iq)
+		{
+			if (iq.Type == IqType.result && OnRosterStart != null) {
+				OnRosterStart(this);
+			}
+			foreach (RosterItem item in ((Roster)iq.Query).GetRoster()) {
+				if (OnRosterItem != null) {
+					OnRosterItem(this, item);
+				}
+			}
+			if (iq.Type == IqType.result) {
+				if (OnRosterEnd != null) {
+					OnRosterEnd(this);
+				}
+				if (AutoPresence) {
+					SendMyPresence();
+				}
+			} else {
+				IQ ack = new IQ(IqType.result);
+				ack.Id = iq.Id;
+				Send(ack);
+			}
+		}
+		#endregion
+
+		#region Sending
+		public void Send(Element e)
+		{
+			Send(e.ToString());
+		}
+
+		/// <summary>Writes raw XML; does nothing while there is no connection. Socket errors are thrown.</summary>
+		public void Send(string xml)
+		{
+			byte[] data = Encoding.UTF8.GetBytes(xml);
+			lock (m_writeLock) {
+				if (m_stream == null) {
+					return;
+				}
+				m_stream.Write(data, 0, data.Length);
+			}
+			if (OnWriteXml != null) {
+				OnWriteXml(this, xml);
+			}
+		}
+
+		public void RequestRoster()
+		{
+			Send(new RosterIq(IqType.get));
+		}
+
+		/// <summary>Sends Show, Status and Priority as presence.</summary>
+		public void SendMyPresence()
+		{
+			Send(new Presence(Show, Status, Priority));
+		}
+
+		/// <summary>Changes the password in band; answers with OnPasswordChanged or OnRegisterError.</summary>
+		public void ChangePassword(string newPassword)
+		{
+			RegisterIq iq = new RegisterIq(IqType.set, new Jid(Server));
+			iq.Query.Username = Username;
+			iq.Query.Password = newPassword;
+			IqGrabber.SendIq(iq, OnChangePasswordResult, newPassword);
+		}
+
+		private void OnChangePasswordResult(object sender, IQ iq, object newPassword)
+		{
+			if (iq.Type == IqType.result) {
+				Password = (string)newPassword;
+				if (OnPasswordChanged != null) {
+					OnPasswordChanged(this);
+				}
+			} else if (OnRegisterError != null) {
+				OnRegisterError(this, iq);
+			}
+		}
+		#endregion
+	}
+}

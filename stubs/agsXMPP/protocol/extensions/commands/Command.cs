@@ -1,0 +1,112 @@
+// Stands in for agsXMPP (the XMPP library): ad-hoc commands (XEP-0050).
+using agsXMPP.Xml.Dom;
+using agsXMPP.protocol.x.data;
+
+namespace agsXMPP.protocol.extensions.commands
+{
+	public enum Action
+	{
+		NONE = -1,
+		cancel,
+		execute,
+		complete,
+		next,
+		prev
+	}
+
+	public enum Status
+	{
+		NONE = -1,
+		executing,
+		completed,
+		canceled
+	}
+
+	public enum NoteType
+	{
+		info,
+		warn,
+		error
+	}
+
+	public class Command : Element
+	{
+		public Command()
+		{
+			TagName = "command";
+			Namespace = Uri.COMMANDS;
+		}
+
+		public Command(string node) : this()
+		{
+			Node = node;
+		}
+
+		public Command(Action action) : this()
+		{
+			Action = action;
+		}
+
+		public string Node
+		{
+			get { return GetAttribute("node"); }
+			set { SetAttribute("node", value); }
+		}
+
+		public string SessionId
+		{
+			get { return GetAttribute("sessionid"); }
+			set { SetAttribute("sessionid", value); }
+		}
+
+		public Action Action
+		{
+			get { return (Action)GetAttributeEnum("action", typeof(Action)); }
+			set { SetAttributeEnum("action", value); }
+		}
+
+		public Status Status
+		{
+			get { return (Status)GetAttributeEnum("status", typeof(Status)); }
+			set { SetAttributeEnum("status", value); }
+		}
+
+		public Note Note
+		{
+			get { return SelectSingleElement(typeof(Note)) as Note; }
+			set { RemoveTag(typeof(Note)); if (value != null) AddChild(value); }
+		}
+
+		public Data Data
+		{
+			get { return SelectSingleElement(typeof(Data)) as Data; }
+			set { RemoveTag(typeof(Data)); if (value != null) AddChild(value); }
+		}
+	}
+
+	/// <summary>A note; its text is Value.</summary>
+	public class Note : Element
+	{
+		public Note()
+		{
+			TagName = "note";
+			Namespace = Uri.COMMANDS;
+		}
+
+		public Note(string text, NoteType type) : this()
+		{
+			Value = text;
+			Type = type;
+		}
+
+		public NoteType Type
+		{
+			get
+			{
+				object o = GetAttributeEnum("type", typeof(NoteType));
+				return (int)o < 0 ? NoteType.info : (NoteType)o;
+			}
+			set { SetAttribute("type", value.ToString()); }
+		}
+	}
+}

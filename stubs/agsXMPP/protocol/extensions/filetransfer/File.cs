@@ -1,0 +1,57 @@
+// Stands in for agsXMPP (the XMPP library): the SI file transfer profile (XEP-0096).
+using System;
+using System.Globalization;
+using agsXMPP.Xml.Dom;
+
+namespace agsXMPP.protocol.extensions.filetransfer
+{
+	public class File : Element
+	{
+		public File()
+		{
+			TagName = "file";
+			Namespace = Uri.SI_FILE_TRANSFER;
+		}
+
+		public File(string name, long size) : this()
+		{
+			Name = name;
+			Size = size;
+		}
+
+		public string Name
+		{
+			get { return GetAttribute("name"); }
+			set { SetAttribute("name", value); }
+		}
+
+		public long Size
+		{
+			get { return GetAttributeLong("size"); }
+			set { SetAttribute("size", value); }
+		}
+
+		public string Hash
+		{
+			get { return GetAttribute("hash"); }
+			set { SetAttribute("hash", value); }
+		}
+
+		/// <summary>The date attribute (UTC, XEP-0082), or DateTime.MinValue.</summary>
+		public DateTime Date
+		{
+			get
+			{
+				DateTime d;
+				return DateTime.TryParse(GetAttribute("date"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out d) ? d : DateTime.MinValue;
+			}
+			set { SetAttribute("date", value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); }
+		}
+
+		public string Description
+		{
+			get { return GetTag("desc"); }
+			set { SetTag("desc", value); }
+		}
+	}
+}

@@ -1,0 +1,30 @@
+// Stands in for agsXMPP (the XMPP library): message receipts (XEP-0184).
+using agsXMPP.Xml.Dom;
+
+namespace agsXMPP.protocol.extensions.msgreceipts
+{
+	public class Request : Element
+	{
+		public Request()
+		{
+			TagName = "request";
+			Namespace = Uri.MSG_RECEIPT;
+		}
+	}
+
+	public class Received : Element
+	{
+		public Received()
+		{
+			TagName = "received";
+			Namespace = Uri.MSG_RECEIPT;
+		}
+
+		/// <summary>The id of the acknowledged message (newer receipts carry it here).</summary>
+		public string Id
+		{
+			get { return GetAttribute("id"); }
+			set { SetAttribute("id", value); }
+		}
+	}
+}

@@ -1,0 +1,104 @@
+// Stands in for agsXMPP (the XMPP library): in-band registration (jabber:iq:register, XEP-0077).
+using agsXMPP.Xml.Dom;
+using agsXMPP.protocol.client;
+using agsXMPP.protocol.x.data;
+
+namespace agsXMPP.protocol.iq.register
+{
+	public class RegisterIq : IQ
+	{
+		public RegisterIq()
+		{
+			base.Query = new Register();
+			GenerateId();
+		}
+
+		public RegisterIq(IqType type) : this()
+		{
+			Type = type;
+		}
+
+		public RegisterIq(IqType type, Jid to) : this(type)
+		{
+			To = to;
+		}
+
+		public RegisterIq(IqType type, Jid to, Jid from) : this(type, to)
+		{
+			From = from;
+		}
+
+		public new Register Query
+		{
+			get { return (Register)SelectSingleElement(typeof(Register)); }
+		}
+	}
+
+	/// <summary>The register query. Besides the named fields, any other child element
+	/// (name, email, nick, ...) is a field; GetTag/SetTag reach them.</summary>
+	public class Register : Element
+	{
+		public Register()
+		{
+			TagName = "query";
+			Namespace = Uri.IQ_REGISTER;
+		}
+
+		public Register(string username, string password) : this()
+		{
+			Username = username;
+			Password = password;
+		}
+
+		public string Username
+		{
+			get { return GetTag("username"); }
+			set { SetTag("username", value); }
+		}
+
+		public string Password
+		{
+			get { return GetTag("password"); }
+			set { SetTag("password", value); }
+		}
+
+		public string Email
+		{
+			get { return GetTag("email"); }
+			set { SetTag("email", value); }
+		}
+
+		public string Instructions
+		{
+			get { return GetTag("instructions"); }
+			set { SetTag("instructions", value); }
+		}
+
+		/// <summary>The registered flag: the entity is already registered.</summary>
+		public bool Registered
+		{
+			get { return HasTag("registered"); }
+		}
+
+		/// <summary>The remove flag: cancels the registration.</summary>
+		public bool RemoveAccount
+		{
+			get { return HasTag("remove"); }
+			set
+			{
+				if (value) {
+					SetTag("remove");
+				} else {
+					RemoveTag("remove");
+				}
+			}
+		}
+
+		/// <summary>The jabber:x:data form, or null.</summary>
+		public Data Data
+		{
+			get { return SelectSingleElement(typeof(Data)) as Data; }
+			set { RemoveTag(typeof(Data)); if (value != null) AddChild(value); }
+		}
+	}
+}

@@ -1,0 +1,139 @@
+// Stands in for agsXMPP (the XMPP library): vcard-temp (XEP-0054).
+using System;
+using agsXMPP.Xml.Dom;
+using agsXMPP.protocol.client;
+
+namespace agsXMPP.protocol.iq.vcard
+{
+	public class VcardIq : IQ
+	{
+		public VcardIq()
+		{
+			Vcard = new Vcard();
+			GenerateId();
+		}
+
+		public VcardIq(IqType type) : this()
+		{
+			Type = type;
+		}
+
+		public VcardIq(IqType type, Jid to) : this(type)
+		{
+			To = to;
+		}
+
+		public VcardIq(IqType type, Jid to, Jid from) : this(type, to)
+		{
+			From = from;
+		}
+	}
+
+	public class Vcard : Element
+	{
+		public Vcard()
+		{
+			TagName = "vCard";
+			Namespace = Uri.VCARD;
+		}
+
+		public string Fullname
+		{
+			get { return GetTag("FN"); }
+			set { SetTag("FN", value); }
+		}
+
+		public string Nickname
+		{
+			get { return GetTag("NICKNAME"); }
+			set { SetTag("NICKNAME", value); }
+		}
+
+		public Name Name
+		{
+			get { return SelectSingleElement(typeof(Name)) as Name; }
+			set { RemoveTag(typeof(Name)); if (value != null) AddChild(value); }
+		}
+
+		public Photo Photo
+		{
+			get { return SelectSingleElement(typeof(Photo)) as Photo; }
+			set { RemoveTag(typeof(Photo)); if (value != null) AddChild(value); }
+		}
+	}
+
+	/// <summary>The N element.</summary>
+	public class Name : Element
+	{
+		public Name()
+		{
+			TagName = "N";
+			Namespace = Uri.VCARD;
+		}
+
+		public Name(string family, string given, string middle) : this()
+		{
+			Family = family;
+			Given = given;
+			Middle = middle;
+		}
+
+		public string Family
+		{
+			get { return GetTag("FAMILY"); }
+			set { SetTag("FAMILY", value); }
+		}
+
+		public string Given
+		{
+			get { return GetTag("GIVEN"); }
+			set { SetTag("GIVEN", value); }
+		}
+
+		public string Middle
+		{
+			get { return GetTag("MIDDLE"); }
+			set { SetTag("MIDDLE", value); }
+		}
+	}
+
+	/// <summary>The PHOTO element: TYPE and the image bytes (BINVAL, base64).</summary>
+	public class Photo : Element
+	{
+		public Photo()
+		{
+			TagName = "PHOTO";
+			Namespace = Uri.VCARD;
+		}
+
+		public string Type
+		{
+			get { return GetTag("TYPE"); }
+			set { SetTag("TYPE", value); }
+		}
+
+		/// <summary>The image data, or null when there is none or it is not valid base64.</summary>
+		public byte[] Binval
+		{
+			get
+			{
+				string s = GetTag("BINVAL");
+				if (string.IsNullOrEmpty(s)) {
+					return null;
+				}
+				try {
+					return Convert.FromBase64String(s.Trim());
+				} catch (FormatException) {
+					return null;
+				}
+			}
+			set { SetTag("BINVAL", value == null ? null : Convert.ToBase64String(value)); }
+		}
+
+		public string Extval
+		{
+			get { return GetTag("EXTVAL"); }
+			set { SetTag("EXTVAL", value); }
+		}
+	}
+}

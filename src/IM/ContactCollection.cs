@@ -210,7 +210,7 @@ namespace CalvaVan.IM
 
 		public void Remove(Jid jid)
 		{
-			this[jid].Group = null;
+			this[jid].Group = this[jid].RosterName = null;
 			m_connection.RosterManager.RemoveRosterItem(jid);
 		}
 
@@ -241,7 +241,7 @@ namespace CalvaVan.IM
 		{
 			ContactData data = this[item.Jid];
 			if (item.Subscription == SubscriptionType.remove) {
-				data.Group = null;
+				data.Group = data.RosterName = null;
 			} else {
 				data.RosterName = string.IsNullOrEmpty(item.Name) ? null : item.Name;
 				ElementList groups = item.GetGroups();

@@ -93,8 +93,12 @@ namespace CalvaVan.IM
 				if (iq.Query is Roster) {
 					return;
 				}
+				// No sender means the account itself (RFC 6120, 8.1.2.1).
+				if (iq.From == null) {
+					iq.From = new Jid(MyJID.Bare);
+				}
 				if (iq.Type == IqType.result && iq.Vcard != null) {
-					m_contacts.ApplyVcard(iq.From ?? MyJID, iq.Vcard);
+					m_contacts.ApplyVcard(iq.From, iq.Vcard);
 				}
 				Receive(iq);
 			};

@@ -171,6 +171,8 @@ namespace CalvaVan.WindowsMobile
 				comboBox.DisplayMember = "Value";
 				comboBox.ValueMember = "Key";
 				AlignControl(comboBox);
+				// Mono fills a bound combo box only when its own binding context is set.
+				comboBox.BindingContext = BindingContext;
 				comboBox.KeyDown += new KeyEventHandler(Handlers.LeftRightTabHandler);
 				control = comboBox;
 			}

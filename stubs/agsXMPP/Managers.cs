@@ -13,34 +13,14 @@ namespace agsXMPP
 			m_connection = con;
 		}
 
-		public void AddRosterItem(Jid jid)
-		{
-			AddRosterItem(jid, null, new string[0]);
-		}
-
-		public void AddRosterItem(Jid jid, string nickname)
-		{
-			AddRosterItem(jid, nickname, new string[0]);
-		}
-
+		/// <summary>Adds or updates the item (a roster set); a null group leaves it in none.</summary>
 		public void AddRosterItem(Jid jid, string nickname, string group)
 		{
-			AddRosterItem(jid, nickname, group == null ? new string[0] : new string[] { group });
-		}
-
-		/// <summary>Adds or updates the item (a roster set).</summary>
-		public void AddRosterItem(Jid jid, string nickname, string[] groups)
-		{
 			RosterItem item = new RosterItem(new Jid(jid.Bare), nickname);
-			foreach (string g in groups) {
-				item.AddGroup(g);
+			if (group != null) {
+				item.AddGroup(group);
 			}
 			SendItem(item);
-		}
-
-		public void UpdateRosterItem(Jid jid, string nickname)
-		{
-			AddRosterItem(jid, nickname);
 		}
 
 		public void UpdateRosterItem(Jid jid, string nickname, string group)
@@ -48,14 +28,9 @@ namespace agsXMPP
 			AddRosterItem(jid, nickname, group);
 		}
 
-		public void UpdateRosterItem(Jid jid, string nickname, string[] groups)
-		{
-			AddRosterItem(jid, nickname, groups);
-		}
-
 		public void RemoveRosterItem(Jid jid)
 		{
-			RosterItem item = new RosterItem(new Jid(jid.Bare));
+			RosterItem item = new RosterItem(new Jid(jid.Bare), null);
 			item.Subscription = SubscriptionType.remove;
 			SendItem(item);
 		}
@@ -79,28 +54,8 @@ namespace agsXMPP
 
 		public void Subscribe(Jid to)
 		{
-			Send(to, PresenceType.subscribe);
-		}
-
-		public void Unsubscribe(Jid to)
-		{
-			Send(to, PresenceType.unsubscribe);
-		}
-
-		public void ApproveSubscriptionRequest(Jid to)
-		{
-			Send(to, PresenceType.subscribed);
-		}
-
-		public void RefuseSubscriptionRequest(Jid to)
-		{
-			Send(to, PresenceType.unsubscribed);
-		}
-
-		private void Send(Jid to, PresenceType type)
-		{
 			Presence p = new Presence();
-			p.Type = type;
+			p.Type = PresenceType.subscribe;
 			p.To = new Jid(to.Bare);
 			m_connection.Send(p);
 		}

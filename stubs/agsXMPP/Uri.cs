@@ -1,7 +1,7 @@
-// Stands in for agsXMPP (the XMPP library): namespace names.
+// Stands in for agsXMPP (the XMPP library): namespace names (internal: a public agsXMPP.Uri would hide System.Uri).
 namespace agsXMPP
 {
-	public static class Uri
+	internal static class Uri
 	{
 		public const string STREAM = "http://etherx.jabber.org/streams";
 		public const string CLIENT = "jabber:client";

@@ -22,6 +22,7 @@ namespace agsXMPP
 		private TcpClient m_client;
 		private Stream m_stream;
 		private Timer m_keepAliveTimer;
+		private Timer m_closeTimer;
 		private volatile bool m_closing;
 		private bool m_registerDone;
 		private bool m_eof;
@@ -31,6 +32,7 @@ namespace agsXMPP
 		private string m_scramNonce;
 		private byte[] m_scramSalted;
 		private bool m_sessionNeeded;
+		private Jid m_myJid;
 
 		public XmppClientConnection()
 		{
@@ -45,11 +47,6 @@ namespace agsXMPP
 			IqGrabber = new IqGrabber(this);
 			RosterManager = new RosterManager(this);
 			PresenceManager = new PresenceManager(this);
-		}
-
-		public XmppClientConnection(string server) : this()
-		{
-			Server = server;
 		}
 
 		#region Properties
@@ -75,9 +72,12 @@ namespace agsXMPP
 		public bool AutoRoster { get; set; }
 		/// <summary>Send SendMyPresence after the roster (or after login without AutoRoster); default true.</summary>
 		public bool AutoPresence { get; set; }
-		/// <summary>The full JID; the server's bound JID once logged in.</summary>
-		public Jid MyJID { get; set; }
-		public string StreamId { get; private set; }
+		/// <summary>The server's bound JID once logged in, else Username@Server/Resource.</summary>
+		public Jid MyJID
+		{
+			get { return m_myJid ?? new Jid(Username, Server, Resource); }
+			set { m_myJid = value; }
+		}
 		public bool Authenticated { get; private set; }
 		public IqGrabber IqGrabber { get; private set; }
 		public RosterManager RosterManager { get; private set; }
@@ -120,30 +120,10 @@ namespace agsXMPP
 		/// <summary>Exceptions other than socket errors, including those of event handlers.</summary>
 		public event ErrorHandler OnError;
 		public event ErrorHandler OnSocketError;
-		public event XmppElementHandler OnStreamError;
 		public event XmppConnectionStateHandler OnXmppConnectionStateChanged;
 		#endregion
 
 		#region Open and close
-		public void Open(string username, string password)
-		{
-			Username = username;
-			Password = password;
-			Open();
-		}
-
-		public void Open(string username, string password, string resource)
-		{
-			Resource = resource;
-			Open(username, password);
-		}
-
-		public void Open(string username, string password, string resource, int priority)
-		{
-			Priority = priority;
-			Open(username, password, resource);
-		}
-
 		/// <summary>Connects and logs in on a background thread; OnLogin tells when it is done.</summary>
 		public void Open()
 		{
@@ -153,7 +133,7 @@ namespace agsXMPP
 			m_closing = false;
 			m_registerDone = !RegisterAccount;
 			Authenticated = false;
-			MyJID = new Jid(Username, Server, Resource);
+			m_myJid = null;
 			m_client = new TcpClient();
 			SetState(XmppConnectionState.Connecting);
 			Thread thread = new Thread(Run);
@@ -174,7 +154,7 @@ namespace agsXMPP
 				if (m_stream != null) {
 					Send("</stream:stream>");
 					client.Client.Shutdown(SocketShutdown.Send);
-					new Timer(o => client.Close(), null, 3000, Timeout.Infinite);
+					m_closeTimer = new Timer(o => client.Close(), null, 3000, Timeout.Infinite);
 					return;
 				}
 			} catch (Exception) {
@@ -283,7 +263,6 @@ namespace agsXMPP
 					switch (reader.NodeType) {
 						case XmlNodeType.Element:
 							if (reader.Depth == 0) {
-								StreamId = reader.GetAttribute("id");
 								break;
 							}
 							Element parent = open.Count == 0 ? null : open.Peek();
@@ -335,12 +314,8 @@ namespace agsXMPP
 		private bool Dispatch(Element e)
 		{
 			try {
-				if (e.Namespace == Uri.STREAM) {
-					if (e.TagName == "features") {
-						OnFeatures(e);
-					} else if (e.TagName == "error" && OnStreamError != null) {
-						OnStreamError(this, e);
-					}
+				if (e.Namespace == Uri.STREAM && e.TagName == "features") {
+					OnFeatures(e);
 				} else if (e.Namespace == Uri.SASL) {
 					return OnSasl(e);
 				} else if (e is IQ) {
@@ -361,7 +336,7 @@ namespace agsXMPP
 						OnPresence(this, (Presence)e);
 					}
 				}
-			} catch (Exception ex) {
+			} catch (Exception ex) when (!(ex is IOException)) {
 				FireError(OnError, ex);
 			}
 			return false;

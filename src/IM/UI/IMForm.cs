@@ -20,6 +20,7 @@ using CalvaVan.WindowsMobile;
 
 using MethodInvoker=CalvaVan.Utility.MethodInvoker;
 using Process=System.Diagnostics.Process;
+using Message=agsXMPP.protocol.client.Message;
 
 namespace CalvaVan.IM.UI {
 	/// <summary>

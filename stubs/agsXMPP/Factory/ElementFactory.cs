@@ -14,7 +14,6 @@ using agsXMPP.protocol.extensions.commands;
 using agsXMPP.protocol.extensions.msgreceipts;
 using agsXMPP.protocol.x;
 using agsXMPP.protocol.x.data;
-using agsXMPP.protocol.x.muc;
 
 namespace agsXMPP.Factory
 {
@@ -57,10 +56,6 @@ namespace agsXMPP.Factory
 			AddElementType("x", Uri.X_EVENT, typeof(Event));
 			AddElementType("x", Uri.X_DELAY, typeof(Delay));
 			AddElementType("delay", Uri.DELAY, typeof(Delay));
-			AddElementType("x", Uri.MUC, typeof(Muc));
-			AddElementType("x", Uri.MUC_USER, typeof(User));
-			AddElementType("item", Uri.MUC_USER, typeof(Item));
-			AddElementType("status", Uri.MUC_USER, typeof(agsXMPP.protocol.x.muc.Status));
 		}
 
 		/// <summary>Received elements with that tag and namespace become instances of t

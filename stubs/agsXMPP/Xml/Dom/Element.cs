@@ -87,11 +87,6 @@ namespace agsXMPP.Xml.Dom
 			SetAttribute(name, value.ToString(CultureInfo.InvariantCulture));
 		}
 
-		public void SetAttribute(string name, bool value)
-		{
-			SetAttribute(name, value ? "true" : "false");
-		}
-
 		public void SetAttribute(string name, Jid value)
 		{
 			SetAttribute(name, value == null ? null : value.ToString());
@@ -100,11 +95,6 @@ namespace agsXMPP.Xml.Dom
 		public bool HasAttribute(string name)
 		{
 			return m_attributes.ContainsKey(name);
-		}
-
-		public void RemoveAttribute(string name)
-		{
-			m_attributes.Remove(name);
 		}
 
 		public int GetAttributeInt(string name)
@@ -177,12 +167,6 @@ namespace agsXMPP.Xml.Dom
 			return e == null ? null : e.Value;
 		}
 
-		public int GetTagInt(string tagName)
-		{
-			int i;
-			return int.TryParse(GetTag(tagName), NumberStyles.Integer, CultureInfo.InvariantCulture, out i) ? i : 0;
-		}
-
 		/// <summary>Adds an empty child with that tag unless there is one.</summary>
 		public void SetTag(string tagName)
 		{
@@ -238,21 +222,6 @@ namespace agsXMPP.Xml.Dom
 				e.Remove();
 			}
 			return e != null;
-		}
-
-		/// <summary>Removes every direct child of that type.</summary>
-		public void RemoveTags(Type type)
-		{
-			foreach (Element e in SelectElements(type)) {
-				e.Remove();
-			}
-		}
-
-		/// <summary>Replaces the direct children of the same type by e.</summary>
-		public void ReplaceChild(Element e)
-		{
-			RemoveTags(e.GetType());
-			AddChild(e);
 		}
 		#endregion
 

@@ -3,7 +3,6 @@ using agsXMPP.Xml.Dom;
 using agsXMPP.protocol.Base;
 using agsXMPP.protocol.extensions.chatstates;
 using agsXMPP.protocol.x;
-using agsXMPP.protocol.x.muc;
 
 namespace agsXMPP.protocol.client
 {
@@ -20,34 +19,15 @@ namespace agsXMPP.protocol.client
 			To = to;
 		}
 
-		public Message(Jid to, string body) : this(to)
-		{
-			Body = body;
-		}
-
 		public Message(Jid to, Jid from) : this(to)
 		{
 			From = from;
 		}
 
-		public Message(Jid to, MessageType type, string body) : this(to, body)
+		public Message(Jid to, Jid from, MessageType type, string body) : this(to, from)
 		{
 			Type = type;
-		}
-
-		public Message(Jid to, Jid from, string body) : this(to, from)
-		{
 			Body = body;
-		}
-
-		public Message(Jid to, Jid from, MessageType type, string body) : this(to, from, body)
-		{
-			Type = type;
-		}
-
-		public Message(Jid to, Jid from, MessageType type, string body, string subject) : this(to, from, type, body)
-		{
-			Subject = subject;
 		}
 
 		public MessageType Type
@@ -66,12 +46,6 @@ namespace agsXMPP.protocol.client
 		{
 			get { return GetTag("subject"); }
 			set { SetTag("subject", value); }
-		}
-
-		public string Thread
-		{
-			get { return GetTag("thread"); }
-			set { SetTag("thread", value); }
 		}
 
 		/// <summary>The chat state child (XEP-0085); None when there is none, and setting None removes it.</summary>
@@ -112,12 +86,6 @@ namespace agsXMPP.protocol.client
 		{
 			get { return SelectSingleElement(typeof(Delay)) as Delay; }
 			set { RemoveTag(typeof(Delay)); if (value != null) AddChild(value); }
-		}
-
-		/// <summary>The muc#user child (for example an invitation), or null.</summary>
-		public User MucUser
-		{
-			get { return SelectSingleElement(typeof(User)) as User; }
 		}
 	}
 }

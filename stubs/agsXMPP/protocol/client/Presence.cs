@@ -1,6 +1,5 @@
 // Stands in for agsXMPP (the XMPP library): a presence stanza.
 using agsXMPP.protocol.Base;
-using agsXMPP.protocol.x.muc;
 
 namespace agsXMPP.protocol.client
 {
@@ -44,14 +43,13 @@ namespace agsXMPP.protocol.client
 
 		public int Priority
 		{
-			get { return GetTagInt("priority"); }
+			get
+			{
+				int i;
+				int.TryParse(GetTag("priority"), out i);
+				return i;
+			}
 			set { SetTag("priority", value.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
-		}
-
-		/// <summary>The muc#user child of a room occupant's presence, or null.</summary>
-		public User MucUser
-		{
-			get { return SelectSingleElement(typeof(User)) as User; }
 		}
 	}
 }

@@ -13,12 +13,6 @@ namespace agsXMPP.protocol.x
 			Namespace = Uri.X_DELAY;
 		}
 
-		public Jid From
-		{
-			get { return GetAttributeJid("from"); }
-			set { SetAttribute("from", value); }
-		}
-
 		/// <summary>The time the message was sent, as local time ("yyyyMMddTHH:mm:ss" or
 		/// XEP-0082 form, both UTC on the wire); DateTime.MinValue when missing.</summary>
 		public DateTime Stamp

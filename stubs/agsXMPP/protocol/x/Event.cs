@@ -11,43 +11,9 @@ namespace agsXMPP.protocol.x
 			Namespace = Uri.X_EVENT;
 		}
 
-		public bool Offline
-		{
-			get { return HasTag("offline"); }
-			set { SetFlag("offline", value); }
-		}
-
-		public bool Delivered
-		{
-			get { return HasTag("delivered"); }
-			set { SetFlag("delivered", value); }
-		}
-
-		public bool Displayed
-		{
-			get { return HasTag("displayed"); }
-			set { SetFlag("displayed", value); }
-		}
-
 		public bool Composing
 		{
 			get { return HasTag("composing"); }
-			set { SetFlag("composing", value); }
-		}
-
-		public string Id
-		{
-			get { return GetTag("id"); }
-			set { SetTag("id", value); }
-		}
-
-		private void SetFlag(string tag, bool value)
-		{
-			if (value) {
-				SetTag(tag);
-			} else {
-				RemoveTag(tag);
-			}
 		}
 	}
 }

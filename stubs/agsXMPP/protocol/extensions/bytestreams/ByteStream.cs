@@ -22,11 +22,6 @@ namespace agsXMPP.protocol.extensions.bytestreams
 			To = to;
 		}
 
-		public ByteStreamIq(IqType type, Jid to, Jid from) : this(type, to)
-		{
-			From = from;
-		}
-
 		public new ByteStream Query
 		{
 			get { return (ByteStream)SelectSingleElement(typeof(ByteStream)); }
@@ -52,15 +47,11 @@ namespace agsXMPP.protocol.extensions.bytestreams
 			return SelectElements<StreamHost>().ToArray();
 		}
 
-		public StreamHost AddStreamHost(StreamHost host)
-		{
-			AddChild(host);
-			return host;
-		}
-
 		public StreamHost AddStreamHost(Jid jid, string host, int port)
 		{
-			return AddStreamHost(new StreamHost(jid, host, port));
+			StreamHost h = new StreamHost(jid, host, port);
+			AddChild(h);
+			return h;
 		}
 
 		public StreamHostUsed StreamHostUsed

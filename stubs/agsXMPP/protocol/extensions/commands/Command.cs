@@ -22,13 +22,6 @@ namespace agsXMPP.protocol.extensions.commands
 		canceled
 	}
 
-	public enum NoteType
-	{
-		info,
-		warn,
-		error
-	}
-
 	public class Command : Element
 	{
 		public Command()
@@ -42,21 +35,10 @@ namespace agsXMPP.protocol.extensions.commands
 			Node = node;
 		}
 
-		public Command(Action action) : this()
-		{
-			Action = action;
-		}
-
 		public string Node
 		{
 			get { return GetAttribute("node"); }
 			set { SetAttribute("node", value); }
-		}
-
-		public string SessionId
-		{
-			get { return GetAttribute("sessionid"); }
-			set { SetAttribute("sessionid", value); }
 		}
 
 		public Action Action
@@ -91,22 +73,6 @@ namespace agsXMPP.protocol.extensions.commands
 		{
 			TagName = "note";
 			Namespace = Uri.COMMANDS;
-		}
-
-		public Note(string text, NoteType type) : this()
-		{
-			Value = text;
-			Type = type;
-		}
-
-		public NoteType Type
-		{
-			get
-			{
-				object o = GetAttributeEnum("type", typeof(NoteType));
-				return (int)o < 0 ? NoteType.info : (NoteType)o;
-			}
-			set { SetAttribute("type", value.ToString()); }
 		}
 	}
 }

@@ -1,6 +1,4 @@
 // Stands in for agsXMPP (the XMPP library): the SI file transfer profile (XEP-0096).
-using System;
-using System.Globalization;
 using agsXMPP.Xml.Dom;
 
 namespace agsXMPP.protocol.extensions.filetransfer
@@ -29,23 +27,6 @@ namespace agsXMPP.protocol.extensions.filetransfer
 		{
 			get { return GetAttributeLong("size"); }
 			set { SetAttribute("size", value); }
-		}
-
-		public string Hash
-		{
-			get { return GetAttribute("hash"); }
-			set { SetAttribute("hash", value); }
-		}
-
-		/// <summary>The date attribute (UTC, XEP-0082), or DateTime.MinValue.</summary>
-		public DateTime Date
-		{
-			get
-			{
-				DateTime d;
-				return DateTime.TryParse(GetAttribute("date"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out d) ? d : DateTime.MinValue;
-			}
-			set { SetAttribute("date", value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)); }
 		}
 
 		public string Description

@@ -1,40 +1,10 @@
 // Stands in for agsXMPP (the XMPP library): stream initiation (XEP-0095).
 using agsXMPP.Xml.Dom;
-using agsXMPP.protocol.client;
 using agsXMPP.protocol.extensions.featureneg;
 using agsXMPP.protocol.extensions.filetransfer;
 
 namespace agsXMPP.protocol.extensions.si
 {
-	public class SIIq : IQ
-	{
-		public SIIq()
-		{
-			AddChild(new SI());
-			GenerateId();
-		}
-
-		public SIIq(IqType type) : this()
-		{
-			Type = type;
-		}
-
-		public SIIq(IqType type, Jid to) : this(type)
-		{
-			To = to;
-		}
-
-		public SIIq(IqType type, Jid to, Jid from) : this(type, to)
-		{
-			From = from;
-		}
-
-		public SI SI
-		{
-			get { return SelectSingleElement(typeof(SI)) as SI; }
-		}
-	}
-
 	public class SI : Element
 	{
 		public SI()

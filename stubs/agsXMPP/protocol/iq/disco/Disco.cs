@@ -12,22 +12,9 @@ namespace agsXMPP.protocol.iq.disco
 			Namespace = Uri.DISCO_ITEMS;
 		}
 
-		public string Node
-		{
-			get { return GetAttribute("node"); }
-			set { SetAttribute("node", value); }
-		}
-
 		public DiscoItem[] GetDiscoItems()
 		{
 			return SelectElements<DiscoItem>().ToArray();
-		}
-
-		public DiscoItem AddDiscoItem()
-		{
-			DiscoItem item = new DiscoItem();
-			AddChild(item);
-			return item;
 		}
 	}
 
@@ -50,12 +37,6 @@ namespace agsXMPP.protocol.iq.disco
 			get { return GetAttribute("name"); }
 			set { SetAttribute("name", value); }
 		}
-
-		public string Node
-		{
-			get { return GetAttribute("node"); }
-			set { SetAttribute("node", value); }
-		}
 	}
 
 	public class DiscoInfo : Element
@@ -64,12 +45,6 @@ namespace agsXMPP.protocol.iq.disco
 		{
 			TagName = "query";
 			Namespace = Uri.DISCO_INFO;
-		}
-
-		public string Node
-		{
-			get { return GetAttribute("node"); }
-			set { SetAttribute("node", value); }
 		}
 
 		public DiscoIdentity[] GetIdentities()
@@ -81,23 +56,6 @@ namespace agsXMPP.protocol.iq.disco
 		{
 			return SelectElements<DiscoFeature>().ToArray();
 		}
-
-		public bool HasFeature(string var)
-		{
-			return System.Array.Exists(GetFeatures(), f => f.Var == var);
-		}
-
-		public DiscoIdentity AddIdentity(DiscoIdentity id)
-		{
-			AddChild(id);
-			return id;
-		}
-
-		public DiscoFeature AddFeature(DiscoFeature f)
-		{
-			AddChild(f);
-			return f;
-		}
 	}
 
 	public class DiscoIdentity : Element
@@ -108,29 +66,19 @@ namespace agsXMPP.protocol.iq.disco
 			Namespace = Uri.DISCO_INFO;
 		}
 
-		public DiscoIdentity(string type, string name, string category) : this()
-		{
-			Type = type;
-			Name = name;
-			Category = category;
-		}
-
 		public string Category
 		{
 			get { return GetAttribute("category"); }
-			set { SetAttribute("category", value); }
 		}
 
 		public string Type
 		{
 			get { return GetAttribute("type"); }
-			set { SetAttribute("type", value); }
 		}
 
 		public string Name
 		{
 			get { return GetAttribute("name"); }
-			set { SetAttribute("name", value); }
 		}
 	}
 
@@ -142,47 +90,9 @@ namespace agsXMPP.protocol.iq.disco
 			Namespace = Uri.DISCO_INFO;
 		}
 
-		public DiscoFeature(string var) : this()
-		{
-			Var = var;
-		}
-
 		public string Var
 		{
 			get { return GetAttribute("var"); }
-			set { SetAttribute("var", value); }
-		}
-	}
-
-	public class DiscoItemsIq : IQ
-	{
-		public DiscoItemsIq(IqType type)
-		{
-			Type = type;
-			Query = new DiscoItems();
-			GenerateId();
-		}
-
-		public new DiscoItems Query
-		{
-			get { return (DiscoItems)SelectSingleElement(typeof(DiscoItems)); }
-			set { base.Query = value; }
-		}
-	}
-
-	public class DiscoInfoIq : IQ
-	{
-		public DiscoInfoIq(IqType type)
-		{
-			Type = type;
-			Query = new DiscoInfo();
-			GenerateId();
-		}
-
-		public new DiscoInfo Query
-		{
-			get { return (DiscoInfo)SelectSingleElement(typeof(DiscoInfo)); }
-			set { base.Query = value; }
 		}
 	}
 
@@ -196,54 +106,26 @@ namespace agsXMPP.protocol.iq.disco
 			m_connection = con;
 		}
 
-		public void DiscoverItems(Jid to)
-		{
-			DiscoverItems(to, null, null, null);
-		}
-
 		public void DiscoverItems(Jid to, IqCB cb)
 		{
 			DiscoverItems(to, null, cb, null);
 		}
 
-		public void DiscoverItems(Jid to, IqCB cb, object cbArgs)
-		{
-			DiscoverItems(to, null, cb, cbArgs);
-		}
-
-		public void DiscoverItems(Jid to, string node, IqCB cb)
-		{
-			DiscoverItems(to, node, cb, null);
-		}
-
 		public void DiscoverItems(Jid to, string node, IqCB cb, object cbArgs)
 		{
-			DiscoItemsIq iq = new DiscoItemsIq(IqType.get);
-			iq.To = to;
-			iq.Query.Node = node;
-			m_connection.IqGrabber.SendIq(iq, cb, cbArgs);
-		}
-
-		public void DiscoverInformation(Jid to)
-		{
-			DiscoverInformation(to, null, null, null);
-		}
-
-		public void DiscoverInformation(Jid to, IqCB cb)
-		{
-			DiscoverInformation(to, null, cb, null);
+			Discover(new DiscoItems(), to, node, cb, cbArgs);
 		}
 
 		public void DiscoverInformation(Jid to, IqCB cb, object cbArgs)
 		{
-			DiscoverInformation(to, null, cb, cbArgs);
+			Discover(new DiscoInfo(), to, null, cb, cbArgs);
 		}
 
-		public void DiscoverInformation(Jid to, string node, IqCB cb, object cbArgs)
+		private void Discover(Element query, Jid to, string node, IqCB cb, object cbArgs)
 		{
-			DiscoInfoIq iq = new DiscoInfoIq(IqType.get);
-			iq.To = to;
-			iq.Query.Node = node;
+			IQ iq = new IQ(IqType.get, null, to);
+			query.SetAttribute("node", node);
+			iq.Query = query;
 			m_connection.IqGrabber.SendIq(iq, cb, cbArgs);
 		}
 	}

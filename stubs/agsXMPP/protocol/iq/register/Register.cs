@@ -23,11 +23,6 @@ namespace agsXMPP.protocol.iq.register
 			To = to;
 		}
 
-		public RegisterIq(IqType type, Jid to, Jid from) : this(type, to)
-		{
-			From = from;
-		}
-
 		public new Register Query
 		{
 			get { return (Register)SelectSingleElement(typeof(Register)); }
@@ -44,12 +39,6 @@ namespace agsXMPP.protocol.iq.register
 			Namespace = Uri.IQ_REGISTER;
 		}
 
-		public Register(string username, string password) : this()
-		{
-			Username = username;
-			Password = password;
-		}
-
 		public string Username
 		{
 			get { return GetTag("username"); }
@@ -62,22 +51,10 @@ namespace agsXMPP.protocol.iq.register
 			set { SetTag("password", value); }
 		}
 
-		public string Email
-		{
-			get { return GetTag("email"); }
-			set { SetTag("email", value); }
-		}
-
 		public string Instructions
 		{
 			get { return GetTag("instructions"); }
 			set { SetTag("instructions", value); }
-		}
-
-		/// <summary>The registered flag: the entity is already registered.</summary>
-		public bool Registered
-		{
-			get { return HasTag("registered"); }
 		}
 
 		/// <summary>The remove flag: cancels the registration.</summary>

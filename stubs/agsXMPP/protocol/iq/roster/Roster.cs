@@ -67,13 +67,9 @@ namespace agsXMPP.protocol.iq.roster
 			Namespace = Uri.IQ_ROSTER;
 		}
 
-		public RosterItem(Jid jid) : this()
+		public RosterItem(Jid jid, string name) : this()
 		{
 			Jid = jid;
-		}
-
-		public RosterItem(Jid jid, string name) : this(jid)
-		{
 			Name = name;
 		}
 
@@ -113,20 +109,6 @@ namespace agsXMPP.protocol.iq.roster
 		public void AddGroup(string groupname)
 		{
 			AddChild(new Group(groupname));
-		}
-
-		public bool HasGroup(string groupname)
-		{
-			return GetGroups().Exists(g => g.Value == groupname);
-		}
-
-		public void RemoveGroup(string groupname)
-		{
-			foreach (Element g in GetGroups()) {
-				if (g.Value == groupname) {
-					g.Remove();
-				}
-			}
 		}
 	}
 

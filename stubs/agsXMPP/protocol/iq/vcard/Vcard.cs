@@ -22,11 +22,6 @@ namespace agsXMPP.protocol.iq.vcard
 		{
 			To = to;
 		}
-
-		public VcardIq(IqType type, Jid to, Jid from) : this(type, to)
-		{
-			From = from;
-		}
 	}
 
 	public class Vcard : Element
@@ -69,13 +64,6 @@ namespace agsXMPP.protocol.iq.vcard
 		{
 			TagName = "N";
 			Namespace = Uri.VCARD;
-		}
-
-		public Name(string family, string given, string middle) : this()
-		{
-			Family = family;
-			Given = given;
-			Middle = middle;
 		}
 
 		public string Family
@@ -128,12 +116,6 @@ namespace agsXMPP.protocol.iq.vcard
 				}
 			}
 			set { SetTag("BINVAL", value == null ? null : Convert.ToBase64String(value)); }
-		}
-
-		public string Extval
-		{
-			get { return GetTag("EXTVAL"); }
-			set { SetTag("EXTVAL", value); }
 		}
 	}
 }

@@ -69,20 +69,10 @@ namespace agsXMPP.protocol.x.data
 			return SelectElements<Field>().ToArray();
 		}
 
-		public Field GetField(string var)
-		{
-			return SelectElements<Field>().Find(f => f.Var == var);
-		}
-
 		public Field AddField(Field field)
 		{
 			AddChild(field);
 			return field;
-		}
-
-		public Field AddField()
-		{
-			return AddField(new Field());
 		}
 	}
 
@@ -94,15 +84,11 @@ namespace agsXMPP.protocol.x.data
 			Namespace = Uri.X_DATA;
 		}
 
-		public Field(FieldType type) : this()
-		{
-			Type = type;
-		}
-
-		public Field(string var, string label, FieldType type) : this(type)
+		public Field(string var, string label, FieldType type) : this()
 		{
 			Var = var;
 			Label = label;
+			Type = type;
 		}
 
 		public string Var
@@ -139,21 +125,6 @@ namespace agsXMPP.protocol.x.data
 		public bool IsRequired
 		{
 			get { return HasTag("required"); }
-			set
-			{
-				if (value) {
-					SetTag("required");
-				} else {
-					RemoveTag("required");
-				}
-			}
-		}
-
-		/// <summary>The first value, or null.</summary>
-		public new string Value
-		{
-			get { return GetValue(); }
-			set { SetValue(value); }
 		}
 
 		public string GetValue()
@@ -215,7 +186,9 @@ namespace agsXMPP.protocol.x.data
 
 		public Option AddOption(string label, string value)
 		{
-			Option o = new Option(label, value);
+			Option o = new Option();
+			o.Label = label;
+			o.SetValue(value);
 			AddChild(o);
 			return o;
 		}
@@ -227,12 +200,6 @@ namespace agsXMPP.protocol.x.data
 		{
 			TagName = "option";
 			Namespace = Uri.X_DATA;
-		}
-
-		public Option(string label, string value) : this()
-		{
-			Label = label;
-			SetValue(value);
 		}
 
 		public string Label

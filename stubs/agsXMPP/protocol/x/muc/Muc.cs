@@ -4,25 +4,6 @@ using agsXMPP.protocol.client;
 
 namespace agsXMPP.protocol.x.muc
 {
-	public enum Role
-	{
-		NONE = -1,
-		none,
-		moderator,
-		participant,
-		visitor
-	}
-
-	public enum Affiliation
-	{
-		NONE = -1,
-		none,
-		owner,
-		admin,
-		member,
-		outcast
-	}
-
 	/// <summary>The x element of a join presence.</summary>
 	public class Muc : Element
 	{
@@ -30,91 +11,6 @@ namespace agsXMPP.protocol.x.muc
 		{
 			TagName = "x";
 			Namespace = Uri.MUC;
-		}
-
-		public string Password
-		{
-			get { return GetTag("password"); }
-			set { SetTag("password", value); }
-		}
-	}
-
-	/// <summary>The muc#user x element of occupant presences and invitations.</summary>
-	public class User : Element
-	{
-		public User()
-		{
-			TagName = "x";
-			Namespace = Uri.MUC_USER;
-		}
-
-		public Item Item
-		{
-			get { return SelectSingleElement(typeof(Item)) as Item; }
-		}
-
-		public Status Status
-		{
-			get { return SelectSingleElement(typeof(Status)) as Status; }
-		}
-
-		public Status[] GetStatusCodes()
-		{
-			return SelectElements<Status>().ToArray();
-		}
-	}
-
-	public class Item : Element
-	{
-		public Item()
-		{
-			TagName = "item";
-			Namespace = Uri.MUC_USER;
-		}
-
-		public Jid Jid
-		{
-			get { return GetAttributeJid("jid"); }
-			set { SetAttribute("jid", value); }
-		}
-
-		public string Nickname
-		{
-			get { return GetAttribute("nick"); }
-			set { SetAttribute("nick", value); }
-		}
-
-		public Role Role
-		{
-			get { return (Role)GetAttributeEnum("role", typeof(Role)); }
-			set { SetAttributeEnum("role", value); }
-		}
-
-		public Affiliation Affiliation
-		{
-			get { return (Affiliation)GetAttributeEnum("affiliation", typeof(Affiliation)); }
-			set { SetAttributeEnum("affiliation", value); }
-		}
-
-		public string Reason
-		{
-			get { return GetTag("reason"); }
-			set { SetTag("reason", value); }
-		}
-	}
-
-	public class Status : Element
-	{
-		public Status()
-		{
-			TagName = "status";
-			Namespace = Uri.MUC_USER;
-		}
-
-		public int Code
-		{
-			get { return GetAttributeInt("code"); }
-			set { SetAttribute("code", value); }
 		}
 	}
 
@@ -128,18 +24,12 @@ namespace agsXMPP.protocol.x.muc
 			m_connection = con;
 		}
 
+		/// <summary>Enters the room with the connection's Show, Status and Priority.</summary>
 		public void JoinRoom(Jid room, string nickname)
-		{
-			JoinRoom(room, nickname, null);
-		}
-
-		public void JoinRoom(Jid room, string nickname, string password)
 		{
 			Presence p = new Presence(m_connection.Show, m_connection.Status, m_connection.Priority);
 			p.To = new Jid(room.User, room.Server, nickname);
-			Muc x = new Muc();
-			x.Password = password;
-			p.AddChild(x);
+			p.AddChild(new Muc());
 			m_connection.Send(p);
 		}
 
@@ -156,6 +46,7 @@ namespace agsXMPP.protocol.x.muc
 			Invite(to, room, null);
 		}
 
+		/// <summary>A mediated invitation through the room.</summary>
 		public void Invite(Jid to, Jid room, string reason)
 		{
 			Message msg = new Message(new Jid(room.Bare));
@@ -185,7 +76,7 @@ namespace agsXMPP.protocol.x.muc
 
 		public void BanUser(Jid room, Jid user, string reason)
 		{
-			SendAdmin(room, "jid", new Jid(user.Bare).ToString(), "affiliation", "outcast", reason);
+			SendAdmin(room, "jid", user.Bare, "affiliation", "outcast", reason);
 		}
 
 		public void GrantVoice(Jid room, string nickname, string reason)

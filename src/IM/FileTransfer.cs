@@ -329,7 +329,7 @@ namespace CalvaVan.IM
 					m_socket = Connect(host.Host, host.Port, hash);
 					used = host;
 					break;
-				} catch (Exception ex) { Console.Error.WriteLine("FT " + ex);
+				} catch (Exception) {
 				}
 			}
 			IQ reply = new IQ(used != null ? IqType.result : IqType.error, m_client.MyJID, iq.From);
@@ -352,11 +352,11 @@ namespace CalvaVan.IM
 				int n = 1;
 				while (left > 0 && (n = m_socket.Receive(buffer, (int)Math.Min(left, buffer.Length), SocketFlags.None)) > 0) {
 					m_data.Write(buffer, 0, n);
-					left -= n; Console.Error.WriteLine("FT got " + n + " left " + left);
+					left -= n;
 				}
 				m_data.Close();
 				whole = left == 0;
-			} catch (Exception ex) { Console.Error.WriteLine("FT " + ex);
+			} catch (Exception) {
 			}
 			Finish(whole, true);
 		}
@@ -378,13 +378,12 @@ namespace CalvaVan.IM
 				} else {
 					Finish(false, true);
 				}
-			} catch (Exception ex) { Console.Error.WriteLine("FT " + ex);
+			} catch (Exception) {
 				Finish(false, true);
 			}
 		}
 
-		private void Write(object state) { Console.Error.WriteLine("FT write"); Write2(state); }
-		private void Write2(object state)
+		private void Write(object state)
 		{
 			try {
 				byte[] buffer = new byte[BUFFER_SIZE];
@@ -392,8 +391,10 @@ namespace CalvaVan.IM
 				while ((n = m_data.Read(buffer, 0, buffer.Length)) > 0) {
 					m_socket.Send(buffer, n, SocketFlags.None);
 				}
-				Console.Error.WriteLine("FT wrote all"); // The socket stays open until the receiver reports; closing could cut the tail.
-			} catch (Exception ex) { Console.Error.WriteLine("FT " + ex);
+				// The end of the data tells the proxy to pass on what it still holds; the socket
+				// closes when the receiver reports.
+				m_socket.Shutdown(SocketShutdown.Send);
+			} catch (Exception) {
 				Finish(false, true);
 			}
 		}
@@ -484,7 +485,7 @@ namespace CalvaVan.IM
 					}
 					socket.Close();
 				}
-			} catch (Exception ex) { Console.Error.WriteLine("FT " + ex);
+			} catch (Exception) {
 				// The listener was stopped.
 			}
 		}

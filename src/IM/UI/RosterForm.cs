@@ -1208,6 +1208,7 @@ namespace CalvaVan.IM.UI
 			}
 			// The mail query goes to the account's own bare JID.
 			IQ iq = new IQ(IqType.get, Client.MyJID, new Jid(Client.MyJID.Bare));
+			iq.GenerateId();
 			iq.AddChild(query);
 			Client.Send(iq);
 		}

@@ -37,6 +37,7 @@ namespace CalvaVan.IM
 		private IQ m_offer;
 		private agsXMPP.protocol.extensions.filetransfer.File m_file;
 		private XmppClientConnection m_client;
+		private SynchronizationContext m_context;
 		private Stream m_data;
 		private Socket m_socket;
 		private TcpListener m_listener;
@@ -46,7 +47,8 @@ namespace CalvaVan.IM
 		private string m_doneId;
 		private bool m_finished;
 
-		/// <summary>Raised when the whole file is through and both sides know it.</summary>
+		/// <summary>Raised when the whole file is through and both sides know it, on the thread
+		/// that started the stream (the UI thread).</summary>
 		public event EventHandler Success;
 
 		/// <summary>An incoming transfer, from its offer.</summary>
@@ -245,6 +247,7 @@ namespace CalvaVan.IM
 		private void Start(XmppClientConnection client, Stream data)
 		{
 			m_client = client;
+			m_context = SynchronizationContext.Current;
 			m_data = data;
 			client.OnIq += Client_OnIq;
 		}
@@ -304,7 +307,7 @@ namespace CalvaVan.IM
 				IQ iq = new IQ(IqType.set, m_client.MyJID, m_peer);
 				m_doneId = iq.Id = m_sid + (m_initiator ? "-i" : "-t");
 				iq.AddChild(Done(success ? "success" : "failure"));
-				m_client.Send(iq);
+				Send(iq);
 			}
 		}
 
@@ -312,7 +315,26 @@ namespace CalvaVan.IM
 		private void End(bool success)
 		{
 			m_client.OnIq -= Client_OnIq;
-			if (success && Success != null) {
+			if (success && m_context != null) {
+				m_context.Post(RaiseSuccess, null);
+			} else if (success) {
+				RaiseSuccess(null);
+			}
+		}
+
+		/// <summary>Sends from a worker thread, where a dropped connection must not end the program.</summary>
+		private void Send(Element e)
+		{
+			try {
+				m_client.Send(e);
+			} catch (IOException) {
+			} catch (ObjectDisposedException) {
+			}
+		}
+
+		private void RaiseSuccess(object state)
+		{
+			if (Success != null) {
 				Success(this, EventArgs.Empty);
 			}
 		}
@@ -336,14 +358,14 @@ namespace CalvaVan.IM
 			reply.Id = iq.Id;
 			if (used == null) {
 				reply.Error = new Error(ErrorType.cancel, ErrorCondition.ItemNotFound);
-				m_client.Send(reply);
+				Send(reply);
 				return;
 			}
 			ByteStream query = new ByteStream();
 			query.Sid = m_sid;
 			query.StreamHostUsed = new StreamHostUsed(used.Jid);
 			reply.AddChild(query);
-			m_client.Send(reply);
+			Send(reply);
 
 			bool whole = false;
 			try {

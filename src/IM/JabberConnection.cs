@@ -45,6 +45,7 @@ namespace CalvaVan.IM
 			m_contacts = new ContactCollection(this);
 			DiscoManager = new DiscoManager(this);
 			MucManager = new MucManager(this);
+			Gmail.Query.Register();
 
 			OnWriteXml += delegate(object sender, string xml) {
 				Interlocked.Add(ref m_bytesSent, Encoding.UTF8.GetByteCount(xml));

@@ -176,7 +176,9 @@ namespace CalvaVan.Tests
 
 		private static string TextOf(Control control)
 		{
-			string text = control.Text;
+			// Mono's message box draws its text itself and keeps it in a field.
+			FieldInfo message = control.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+			string text = control.Text + (message == null ? "" : "\n" + message.GetValue(control));
 			foreach (Control child in control.Controls)
 				text += "\n" + TextOf(child);
 			return text;

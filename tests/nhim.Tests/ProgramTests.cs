@@ -29,5 +29,59 @@ namespace CalvaVan.Tests
 			}
 			Assert.Equal(5, Program.Account.Priority);
 		}
+
+		[Fact]
+		public void SettingsFileInPersonalFolderIsMovedIntoDataFolder()
+		{
+			string name = "nhim-" + Guid.NewGuid().ToString("N") + ".xml";
+			string personal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), name);
+			Sandbox.NewDataDirectory();
+			Sandbox.SetField(typeof(Program), "m_settingsFileName", name);
+			try {
+				NHSettings old = new NHSettings();
+				old.Interface.LaunchCount = 7;
+				CalvaVan.Serialization.SimpleSerializer.Save(old, personal);
+				Assert.True((bool)Sandbox.Call(typeof(Program), "Init"));
+				Assert.Equal(7, Program.Settings.LaunchCount);
+				Assert.False(File.Exists(personal));
+				Assert.True(File.Exists(Path.Combine(Program.DataDirectory, name)));
+
+				// A file already in the data folder wins over the one in the Personal folder.
+				old.Interface.LaunchCount = 3;
+				CalvaVan.Serialization.SimpleSerializer.Save(old, personal);
+				Assert.True((bool)Sandbox.Call(typeof(Program), "Init"));
+				Assert.Equal(7, Program.Settings.LaunchCount);
+				Assert.True(File.Exists(personal));
+			} finally {
+				File.Delete(personal);
+				Sandbox.SetField(typeof(Program), "m_settingsFileName", "nhim.xml");
+			}
+		}
+
+		[Fact]
+		public void ClosingKeepsRunningAndExitSavesSettingsAndLaunchCount()
+		{
+			Sandbox.NewDataDirectory();
+			Sandbox.SetField(typeof(Program), "m_settingsFileName", "nhim.xml");
+			NHSettings saved = new NHSettings();
+			saved.Interface.LaunchCount = 2;
+			Directory.CreateDirectory(Program.DataDirectory);
+			CalvaVan.Serialization.SimpleSerializer.Save(saved, Sandbox.SettingsPath);
+			bool keptOpen = false, offlineChecked = false;
+			// With no account the roster's Load opens the Account dialog.
+			using (new Dialogs().Then<OptionsForm>(Ui.Cancel).Then<RosterForm>(roster => {
+				roster.Close();
+				keptOpen = roster.Visible && !roster.IsDisposed;
+				Sandbox.Click(roster, Strings.Get("ShowOffline"));
+				offlineChecked = Sandbox.FindMenuItem(roster.Menu.MenuItems, Strings.Get("ShowOffline")).Checked;
+				Sandbox.Click(roster, Strings.Get("Exit"));
+			})) {
+				Sandbox.Call(typeof(Program), "Main", (object)new string[0]);
+			}
+			Assert.True(keptOpen);
+			Assert.True(offlineChecked);
+			Assert.Equal(3, Sandbox.SavedSettings().Interface.LaunchCount);
+			Assert.True(Sandbox.SavedSettings().Interface.ShowOffline);
+		}
 	}
 }

@@ -620,6 +620,7 @@ namespace CalvaVan.IM.UI {
 
 				if (IsConference && m.Subject != null) {
 					mucSubject = m.Subject;
+					UpdateContactInfoPresence();
 				}
 			}
 

@@ -419,8 +419,10 @@ namespace CalvaVan.IM.UI
 
 		private void RosterForm_Load(object sender, EventArgs e)
 		{
+			// Posted: under Mono, Load comes before InvokeRequired works, and the connection's
+			// status changes from other threads would run on them.
 			if (Program.Settings.RestoreStatus) {
-				SetPresence(Program.Settings.LastPresence ?? new Presence(ShowType.NONE, null));
+				BeginInvoke(new Action<Presence>(SetPresence), Program.Settings.LastPresence ?? new Presence(ShowType.NONE, null));
 			}
 		}
 

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -28,9 +27,6 @@ namespace agsXMPP
 		private bool m_eof;
 		private Decoder m_decoder;
 		private XmppConnectionState m_state;
-		private string m_clientFirst;
-		private string m_scramNonce;
-		private byte[] m_scramSalted;
 		private bool m_sessionNeeded;
 		private Jid m_myJid;
 
@@ -383,35 +379,19 @@ namespace agsXMPP
 			StartSasl((Element)features);
 		}
 
-		/// <summary>SASL SCRAM-SHA-1 when the server offers it, else PLAIN.</summary>
+		/// <summary>SASL PLAIN, which the server offers without TLS here.</summary>
 		private void StartSasl(Element features)
 		{
 			SetState(XmppConnectionState.Authenticating);
-			Element mechanisms = features.SelectSingleElement("mechanisms", Uri.SASL);
-			bool scram = mechanisms != null && mechanisms.SelectElements("mechanism").Exists(m => m.Value == "SCRAM-SHA-1");
 			Element auth = new Element("auth", null, Uri.SASL);
-			string message;
-			if (scram) {
-				auth.SetAttribute("mechanism", "SCRAM-SHA-1");
-				m_scramNonce = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).TrimEnd('=');
-				m_clientFirst = "n=" + Username.Replace("=", "=3D").Replace(",", "=2C") + ",r=" + m_scramNonce;
-				message = "n,," + m_clientFirst;
-			} else {
-				auth.SetAttribute("mechanism", "PLAIN");
-				message = "\0" + Username + "\0" + Password;
-			}
-			auth.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(message));
+			auth.SetAttribute("mechanism", "PLAIN");
+			auth.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes("\0" + Username + "\0" + Password));
 			Send(auth);
 		}
 
 		private bool OnSasl(Element e)
 		{
 			switch (e.TagName) {
-				case "challenge":
-					Element response = new Element("response", null, Uri.SASL);
-					response.Value = Convert.ToBase64String(Encoding.UTF8.GetBytes(ScramFinal(Encoding.UTF8.GetString(Convert.FromBase64String(e.Value)))));
-					Send(response);
-					break;
 				case "success":
 					Authenticated = true;
 					SetState(XmppConnectionState.Authenticated);
@@ -424,28 +404,6 @@ namespace agsXMPP
 					break;
 			}
 			return false;
-		}
-
-		/// <summary>The client-final-message of SCRAM-SHA-1 (RFC 5802) for the server-first-message.</summary>
-		private string ScramFinal(string serverFirst)
-		{
-			Dictionary<char, string> parts = new Dictionary<char, string>();
-			foreach (string part in serverFirst.Split(',')) {
-				if (part.Length > 1 && part[1] == '=') {
-					parts[part[0]] = part.Substring(2);
-				}
-			}
-			string final = "c=biws,r=" + parts['r'];
-			using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(Password), Convert.FromBase64String(parts['s']), int.Parse(parts['i']))) {
-				m_scramSalted = pbkdf2.GetBytes(20);
-			}
-			byte[] clientKey = new HMACSHA1(m_scramSalted).ComputeHash(Encoding.UTF8.GetBytes("Client Key"));
-			byte[] storedKey = new SHA1Managed().ComputeHash(clientKey);
-			byte[] signature = new HMACSHA1(storedKey).ComputeHash(Encoding.UTF8.GetBytes(m_clientFirst + "," + serverFirst + "," + final));
-			for (int i = 0; i < clientKey.Length; i++) {
-				clientKey[i] ^= signature[i];
-			}
-			return final + ",p=" + Convert.ToBase64String(clientKey);
 		}
 
 		private void OnBindResult(object sender, IQ iq, object data)

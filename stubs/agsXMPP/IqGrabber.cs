@@ -14,16 +14,6 @@ namespace agsXMPP
 			m_connection = connection;
 		}
 
-		public void SendIq(IQ iq)
-		{
-			SendIq(iq, null, null);
-		}
-
-		public void SendIq(IQ iq, IqCB cb)
-		{
-			SendIq(iq, cb, null);
-		}
-
 		/// <summary>Sends iq (giving it an id if it has none); the result or error with that id goes
 		/// to cb with cbArg, on the reader thread, before OnIq.</summary>
 		public void SendIq(IQ iq, IqCB cb, object cbArg)
@@ -37,14 +27,6 @@ namespace agsXMPP
 				}
 			}
 			m_connection.Send(iq);
-		}
-
-		/// <summary>Forgets the callback for that id.</summary>
-		public void Remove(string id)
-		{
-			lock (m_grabbing) {
-				m_grabbing.Remove(id);
-			}
 		}
 
 		internal void Handle(IQ iq)

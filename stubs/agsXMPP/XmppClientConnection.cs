@@ -79,11 +79,6 @@ namespace agsXMPP
 		public RosterManager RosterManager { get; private set; }
 		public PresenceManager PresenceManager { get; private set; }
 
-		public XmppConnectionState XmppConnectionState
-		{
-			get { return m_state; }
-		}
-
 		private void SetState(XmppConnectionState state)
 		{
 			if (m_state != state) {
@@ -98,7 +93,6 @@ namespace agsXMPP
 		#region Events
 		public event ObjectHandler OnLogin;
 		public event XmppElementHandler OnAuthError;
-		public event ObjectHandler OnRegistered;
 		public event XmppElementHandler OnRegisterError;
 		public event ObjectHandler OnPasswordChanged;
 		public event MessageHandler OnMessage;
@@ -113,8 +107,6 @@ namespace agsXMPP
 		public event XmlHandler OnWriteXml;
 		/// <summary>Raised once the socket is closed (only when it had been connected).</summary>
 		public event ObjectHandler OnClose;
-		/// <summary>Exceptions other than socket errors, including those of event handlers.</summary>
-		public event ErrorHandler OnError;
 		public event ErrorHandler OnSocketError;
 		public event XmppConnectionStateHandler OnXmppConnectionStateChanged;
 		#endregion
@@ -172,12 +164,9 @@ namespace agsXMPP
 				while (ReadStream()) {
 				}
 			} catch (Exception ex) {
-				if (!m_closing && !m_eof) {
-					if (ex is IOException || ex is SocketException || ex is ObjectDisposedException) {
-						FireError(OnSocketError, ex);
-					} else {
-						FireError(OnError, ex);
-					}
+				if (!m_closing && !m_eof && (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
+					&& OnSocketError != null) {
+					OnSocketError(this, ex);
 				}
 			} finally {
 				if (m_keepAliveTimer != null) {
@@ -194,13 +183,6 @@ namespace agsXMPP
 				if (connected && OnClose != null) {
 					OnClose(this);
 				}
-			}
-		}
-
-		private void FireError(ErrorHandler handler, Exception ex)
-		{
-			if (handler != null) {
-				handler(this, ex);
 			}
 		}
 
@@ -333,7 +315,7 @@ namespace agsXMPP
 					}
 				}
 			} catch (Exception ex) when (!(ex is IOException)) {
-				FireError(OnError, ex);
+				// Exceptions of event handlers are dropped; the reader goes on.
 			}
 			return false;
 		}
@@ -369,9 +351,6 @@ namespace agsXMPP
 		{
 			if (iq.Type == IqType.result) {
 				SetState(XmppConnectionState.Registered);
-				if (OnRegistered != null) {
-					OnRegistered(this);
-				}
 			} else if (OnRegisterError != null) {
 				OnRegisterError(this, iq);
 			}
@@ -409,7 +388,6 @@ namespace agsXMPP
 		private void OnBindResult(object sender, IQ iq, object data)
 		{
 			if (iq.Type != IqType.result) {
-				FireError(OnError, new InvalidOperationException("Resource binding failed: " + iq));
 				Close();
 				return;
 			}

@@ -35,12 +35,6 @@ namespace agsXMPP.protocol.Base
 			set { SetAttribute("id", value); }
 		}
 
-		public string Language
-		{
-			get { return GetAttribute("xml:lang"); }
-			set { SetAttribute("xml:lang", value); }
-		}
-
 		public Error Error
 		{
 			get { return SelectSingleElement(typeof(Error)) as Error; }

@@ -42,12 +42,7 @@ namespace agsXMPP.protocol.client
 
 	public enum ErrorType
 	{
-		NONE = -1,
-		cancel,
-		@continue,
-		modify,
-		auth,
-		wait
+		cancel
 	}
 
 	public enum ErrorCondition

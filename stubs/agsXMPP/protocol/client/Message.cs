@@ -78,14 +78,12 @@ namespace agsXMPP.protocol.client
 		public Event XEvent
 		{
 			get { return SelectSingleElement(typeof(Event)) as Event; }
-			set { RemoveTag(typeof(Event)); if (value != null) AddChild(value); }
 		}
 
 		/// <summary>The delay child (urn:xmpp:delay or jabber:x:delay), or null.</summary>
 		public Delay XDelay
 		{
 			get { return SelectSingleElement(typeof(Delay)) as Delay; }
-			set { RemoveTag(typeof(Delay)); if (value != null) AddChild(value); }
 		}
 	}
 }

@@ -28,7 +28,6 @@ namespace agsXMPP.protocol.x
 				}
 				return DateTime.MinValue;
 			}
-			set { SetAttribute("stamp", value.ToUniversalTime().ToString("yyyyMMdd'T'HH:mm:ss", CultureInfo.InvariantCulture)); }
 		}
 	}
 }

@@ -56,13 +56,11 @@ namespace agsXMPP.protocol.extensions.commands
 		public Note Note
 		{
 			get { return SelectSingleElement(typeof(Note)) as Note; }
-			set { RemoveTag(typeof(Note)); if (value != null) AddChild(value); }
 		}
 
 		public Data Data
 		{
 			get { return SelectSingleElement(typeof(Data)) as Data; }
-			set { RemoveTag(typeof(Data)); if (value != null) AddChild(value); }
 		}
 	}
 

@@ -32,7 +32,6 @@ namespace agsXMPP.protocol.extensions.filetransfer
 		public string Description
 		{
 			get { return GetTag("desc"); }
-			set { SetTag("desc", value); }
 		}
 	}
 }

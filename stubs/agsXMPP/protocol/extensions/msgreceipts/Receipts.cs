@@ -19,12 +19,5 @@ namespace agsXMPP.protocol.extensions.msgreceipts
 			TagName = "received";
 			Namespace = Uri.MSG_RECEIPT;
 		}
-
-		/// <summary>The id of the acknowledged message (newer receipts carry it here).</summary>
-		public string Id
-		{
-			get { return GetAttribute("id"); }
-			set { SetAttribute("id", value); }
-		}
 	}
 }

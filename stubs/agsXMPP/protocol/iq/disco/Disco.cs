@@ -29,13 +29,11 @@ namespace agsXMPP.protocol.iq.disco
 		public Jid Jid
 		{
 			get { return GetAttributeJid("jid"); }
-			set { SetAttribute("jid", value); }
 		}
 
 		public string Name
 		{
 			get { return GetAttribute("name"); }
-			set { SetAttribute("name", value); }
 		}
 	}
 

@@ -51,12 +51,6 @@ namespace agsXMPP.protocol.iq.register
 			set { SetTag("password", value); }
 		}
 
-		public string Instructions
-		{
-			get { return GetTag("instructions"); }
-			set { SetTag("instructions", value); }
-		}
-
 		/// <summary>The remove flag: cancels the registration.</summary>
 		public bool RemoveAccount
 		{
@@ -75,7 +69,6 @@ namespace agsXMPP.protocol.iq.register
 		public Data Data
 		{
 			get { return SelectSingleElement(typeof(Data)) as Data; }
-			set { RemoveTag(typeof(Data)); if (value != null) AddChild(value); }
 		}
 	}
 }

@@ -14,13 +14,6 @@ namespace agsXMPP.protocol.iq.roster
 		remove
 	}
 
-	public enum AskType
-	{
-		NONE = -1,
-		subscribe,
-		unsubscribe
-	}
-
 	public class RosterIq : IQ
 	{
 		public RosterIq()
@@ -93,12 +86,6 @@ namespace agsXMPP.protocol.iq.roster
 				return (int)o < 0 ? SubscriptionType.none : (SubscriptionType)o;
 			}
 			set { SetAttributeEnum("subscription", value); }
-		}
-
-		public AskType Ask
-		{
-			get { return (AskType)GetAttributeEnum("ask", typeof(AskType)); }
-			set { SetAttributeEnum("ask", value); }
 		}
 
 		public ElementList GetGroups()

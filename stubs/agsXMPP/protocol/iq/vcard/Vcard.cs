@@ -47,13 +47,11 @@ namespace agsXMPP.protocol.iq.vcard
 		public Name Name
 		{
 			get { return SelectSingleElement(typeof(Name)) as Name; }
-			set { RemoveTag(typeof(Name)); if (value != null) AddChild(value); }
 		}
 
 		public Photo Photo
 		{
 			get { return SelectSingleElement(typeof(Photo)) as Photo; }
-			set { RemoveTag(typeof(Photo)); if (value != null) AddChild(value); }
 		}
 	}
 
@@ -69,35 +67,26 @@ namespace agsXMPP.protocol.iq.vcard
 		public string Family
 		{
 			get { return GetTag("FAMILY"); }
-			set { SetTag("FAMILY", value); }
 		}
 
 		public string Given
 		{
 			get { return GetTag("GIVEN"); }
-			set { SetTag("GIVEN", value); }
 		}
 
 		public string Middle
 		{
 			get { return GetTag("MIDDLE"); }
-			set { SetTag("MIDDLE", value); }
 		}
 	}
 
-	/// <summary>The PHOTO element: TYPE and the image bytes (BINVAL, base64).</summary>
+	/// <summary>The PHOTO element: the image bytes (BINVAL, base64).</summary>
 	public class Photo : Element
 	{
 		public Photo()
 		{
 			TagName = "PHOTO";
 			Namespace = Uri.VCARD;
-		}
-
-		public string Type
-		{
-			get { return GetTag("TYPE"); }
-			set { SetTag("TYPE", value); }
 		}
 
 		/// <summary>The image data, or null when there is none or it is not valid base64.</summary>
@@ -115,7 +104,6 @@ namespace agsXMPP.protocol.iq.vcard
 					return null;
 				}
 			}
-			set { SetTag("BINVAL", value == null ? null : Convert.ToBase64String(value)); }
 		}
 	}
 }

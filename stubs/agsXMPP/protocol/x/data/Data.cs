@@ -54,13 +54,11 @@ namespace agsXMPP.protocol.x.data
 		public string Title
 		{
 			get { return GetTag("title"); }
-			set { SetTag("title", value); }
 		}
 
 		public string Instructions
 		{
 			get { return GetTag("instructions"); }
-			set { SetTag("instructions", value); }
 		}
 
 		/// <summary>The fields of the form itself (not those of reported items).</summary>
@@ -114,17 +112,6 @@ namespace agsXMPP.protocol.x.data
 				return (FieldType)GetAttributeEnum("type", typeof(FieldType));
 			}
 			set { SetAttributeEnum("type", value); }
-		}
-
-		public string Description
-		{
-			get { return GetTag("desc"); }
-			set { SetTag("desc", value); }
-		}
-
-		public bool IsRequired
-		{
-			get { return HasTag("required"); }
 		}
 
 		public string GetValue()

@@ -59,7 +59,6 @@ namespace CalvaVan.IM
 			m_sid = si.Id;
 			m_file = si.File;
 			m_peer = offer.From;
-			m_from = offer.From;
 		}
 
 		/// <summary>An outgoing transfer; set File (and Proxy or ListenPort) before taking the Offer.</summary>
@@ -315,10 +314,8 @@ namespace CalvaVan.IM
 		private void End(bool success)
 		{
 			m_client.OnIq -= Client_OnIq;
-			if (success && m_context != null) {
+			if (success) {
 				m_context.Post(RaiseSuccess, null);
-			} else if (success) {
-				RaiseSuccess(null);
 			}
 		}
 
@@ -334,16 +331,13 @@ namespace CalvaVan.IM
 
 		private void RaiseSuccess(object state)
 		{
-			if (Success != null) {
-				Success(this, EventArgs.Empty);
-			}
+			Success(this, EventArgs.Empty);
 		}
 
 		/// <summary>Receiver: connects to the first stream host that answers and reads the file.</summary>
 		private void Receive(object state)
 		{
 			IQ iq = (IQ)state;
-			m_peer = iq.From;
 			string hash = Hash(m_sid, iq.From, m_client.MyJID);
 			StreamHost used = null;
 			foreach (StreamHost host in ((ByteStream)iq.Query).GetStreamHosts()) {
@@ -376,7 +370,6 @@ namespace CalvaVan.IM
 					m_data.Write(buffer, 0, n);
 					left -= n;
 				}
-				m_data.Close();
 				whole = left == 0;
 			} catch (Exception) {
 			}
@@ -395,10 +388,9 @@ namespace CalvaVan.IM
 					iq.Query.Activate = new Activate(m_peer);
 					m_activateId = iq.Id;
 					m_client.Send(iq);
-				} else if (m_directConnected.WaitOne(30000, false)) {
-					Write(null);
 				} else {
-					Finish(false, true);
+					m_directConnected.WaitOne();
+					Write(null);
 				}
 			} catch (Exception) {
 				Finish(false, true);

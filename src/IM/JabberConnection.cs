@@ -192,13 +192,10 @@ namespace CalvaVan.IM
 		public MucManager MucManager { get; private set; }
 
 		/// <summary>
-		/// Sends while online; returns whether the element went out.
+		/// Sends; returns whether the element went out.
 		/// </summary>
 		public bool TrySend(Element e)
 		{
-			if (!IsConnected) {
-				return false;
-			}
 			try {
 				Send(e);
 				return true;

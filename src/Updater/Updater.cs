@@ -64,8 +64,6 @@ namespace CalvaVan.Updater
 		{
 			get
 			{
-				if (!IsUpdateAvailable || IsDownloading)
-					return false;
 				FileInfo file = new FileInfo(FileName);
 				return file.Exists && file.Length == LatestUpdateFileSize;
 			}
@@ -104,11 +102,8 @@ namespace CalvaVan.Updater
 			Raise(UpdateFound);
 		}
 
-		/// <summary>Does nothing unless a newer version is known and not being downloaded.</summary>
 		public void Download()
 		{
-			if (!IsUpdateAvailable || IsDownloading)
-				return;
 			m_cancel = false;
 			BytesDownloaded = 0;
 			IsDownloading = true;

@@ -56,8 +56,6 @@ namespace CalvaVan.Utility
 		/// </summary>
 		public void Report()
 		{
-			if (IsReporting)
-				return;
 			IsReporting = true;
 			new Thread(DoReport) { IsBackground = true }.Start();
 		}
@@ -94,7 +92,7 @@ namespace CalvaVan.Utility
 		{
 			StringBuilder form = new StringBuilder();
 			foreach (KeyValuePair<string, string> field in fields)
-				form.AppendFormat("{0}{1}={2}", form.Length > 0 ? "&" : "", Uri.EscapeDataString(field.Key), Uri.EscapeDataString(field.Value ?? ""));
+				form.AppendFormat("{0}{1}={2}", form.Length > 0 ? "&" : "", Uri.EscapeDataString(field.Key), Uri.EscapeDataString(field.Value));
 			byte[] data = Encoding.UTF8.GetBytes(form.ToString());
 
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);

@@ -45,10 +45,6 @@ namespace CalvaVan.WindowsMobile
 			{
 				return PlatformType.Desktop;
 			}
-			catch (EntryPointNotFoundException)
-			{
-				return PlatformType.Desktop;
-			}
 			switch (type.ToString())
 			{
 				case "PocketPC":

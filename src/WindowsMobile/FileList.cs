@@ -16,7 +16,7 @@ namespace CalvaVan.WindowsMobile
 		private MenuItem cancelMenuItem;
 		private string m_displayedDirectory;
 		private string m_fileName;
-		private string m_upText = "..";
+		private string m_upText;
 
 		public FileList()
 		{
@@ -28,10 +28,8 @@ namespace CalvaVan.WindowsMobile
 			fileListView.Parent = this;
 
 			browseMenuItem = new MenuItem();
-			browseMenuItem.Text = "Browse";
 			browseMenuItem.Click += new EventHandler(browseMenuItem_Click);
 			cancelMenuItem = new MenuItem();
-			cancelMenuItem.Text = "Cancel";
 			cancelMenuItem.Click += new EventHandler(cancelMenuItem_Click);
 			Menu = new MainMenu();
 			Menu.MenuItems.Add(browseMenuItem);
@@ -43,19 +41,16 @@ namespace CalvaVan.WindowsMobile
 		/// </summary>
 		public string UpText
 		{
-			get { return m_upText; }
 			set { m_upText = value; }
 		}
 
 		public string BrowseText
 		{
-			get { return browseMenuItem.Text; }
 			set { browseMenuItem.Text = value; }
 		}
 
 		public string CancelText
 		{
-			get { return cancelMenuItem.Text; }
 			set { cancelMenuItem.Text = value; }
 		}
 
@@ -69,7 +64,6 @@ namespace CalvaVan.WindowsMobile
 
 		public string DisplayedDirectory
 		{
-			get { return m_displayedDirectory; }
 			set
 			{
 				m_displayedDirectory = value;

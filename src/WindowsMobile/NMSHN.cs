@@ -16,6 +16,5 @@ namespace CalvaVan.WindowsMobile
 		public int lParam;
 		public int dwReturn;
 		public int union1;
-		public int union2;
 	}
 }

@@ -41,13 +41,11 @@ namespace CalvaVan.WindowsMobile
 		public static void Set(Guid guid, NotificationClass notification)
 		{
 			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(NotificationsKey + guid.ToString("B"))) {
-				key.SetValue("", notification.Name ?? "");
+				key.SetValue("", notification.Name);
 				key.SetValue("Options", unchecked((int)notification.Options), RegistryValueKind.DWord);
 				key.SetValue("Duration", notification.Duration, RegistryValueKind.DWord);
 				if (notification.WaveFile != null) {
 					key.SetValue("Wave", notification.WaveFile);
-				} else {
-					key.DeleteValue("Wave", false);
 				}
 			}
 		}
@@ -59,7 +57,6 @@ namespace CalvaVan.WindowsMobile
 					return null;
 				}
 				NotificationClass result = new NotificationClass();
-				result.Name = key.GetValue("") as string;
 				result.Options = (NotificationOptions)unchecked((uint)Convert.ToInt32(key.GetValue("Options", 0)));
 				result.WaveFile = key.GetValue("Wave") as string;
 				result.Duration = Convert.ToInt32(key.GetValue("Duration", 0));

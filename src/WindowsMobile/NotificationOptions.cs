@@ -8,12 +8,9 @@ namespace CalvaVan.WindowsMobile
 	[Flags]
 	public enum NotificationOptions : uint
 	{
-		None = 0,
 		Sound = 0x1,
 		Vibrate = 0x2,
-		Flash = 0x4,
 		Message = 0x8,
-		Repeat = 0x10,
 		EnableRepeatSoundCheckBox = 0x80000000
 	}
 }

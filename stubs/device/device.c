@@ -1,8 +1,8 @@
 /*
  * Stands in for the native libraries of a Windows Mobile device that the program calls through
- * DllImport: aygshell (shell notifications, images), coredll (sound, GDI, system parameters, idle
- * timer) and cellcore (Connection Manager). Built as libaygshell.so, libcoredll.so and libcellcore.so
- * by device.targets. Each entry point does a device's part plainly: notifications and sounds are
+ * DllImport: aygshell (shell notifications), coredll (sound, system parameters, idle timer) and
+ * cellcore (Connection Manager). Built as libaygshell.so, libcoredll.so and libcellcore.so by
+ * device.targets. Each entry point does a device's part plainly: notifications and sounds are
  * written as lines to standard error, the network is always connected, and the platform type is
  * "PocketPC", or "SmartPhone" when the environment variable DEVICE_PLATFORM says so.
  *
@@ -69,12 +69,6 @@ int SHNotificationRemove(const GUID *clsid, int id)
 	return 0;
 }
 
-/* No image decoder: the load fails. */
-void *SHLoadImageFile(const char *fileName)
-{
-	return NULL;
-}
-
 /* coredll */
 
 int PlaySound(const char *sound, void *module, int flags)
@@ -85,21 +79,12 @@ int PlaySound(const char *sound, void *module, int flags)
 	return 1;
 }
 
-int DeleteObject(void *obj)
-{
-	return 1;
-}
-
-#define SPI_GETPLATFORMTYPE 257
-
-/* Only SPI_GETPLATFORMTYPE: the answer goes as UTF-16 into pvParam, uiParam bytes long. */
+/* SPI_GETPLATFORMTYPE: the answer goes as UTF-16 into pvParam. */
 int SystemParametersInfo(unsigned uiAction, unsigned uiParam, wchar16 *pvParam, unsigned fWinIni)
 {
 	const char *env = getenv("DEVICE_PLATFORM");
 	const char *type = env && strcmp(env, "SmartPhone") == 0 ? "SmartPhone" : "PocketPC";
 	size_t i, n = strlen(type);
-	if (uiAction != SPI_GETPLATFORMTYPE || pvParam == NULL || uiParam < (n + 1) * sizeof(wchar16))
-		return 0;
 	for (i = 0; i <= n; i++)
 		pvParam[i] = (wchar16)type[i];
 	return 1;

@@ -35,7 +35,6 @@ namespace CalvaVan.IM.Gmail
 		/// <summary>Only mail newer than this is counted.</summary>
 		public DateTime NewerThanTime
 		{
-			get { return ToTime(GetAttributeLong("newer-than-time")); }
 			set { SetAttribute("newer-than-time", (long)(value.ToUniversalTime() - Epoch).TotalMilliseconds); }
 		}
 

@@ -148,8 +148,7 @@ namespace CalvaVan.IM.UI
 		{
 			Jid contact = item.Tag.Contact;
 			JabberConnection client = RosterForm.Client;
-			ContactCollection.ContactData data = client == null || client.Contacts == null ? null : client.Contacts[contact];
-			item.Text = data == null || data.Name == null ? contact.Bare : data.Name;
+			item.Text = client == null ? contact.Bare : client.Contacts[contact].Name;
 			item.Checked = m_events.ContainsKey(contact);
 		}
 

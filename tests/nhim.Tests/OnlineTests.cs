@@ -48,7 +48,7 @@ namespace CalvaVan.Tests
 
 			public Peer(bool approve, ShowType show, string status, string user)
 			{
-				Client.Username = user ?? NewUser();
+				Client.Username = user ?? Sandbox.NewUser();
 				Client.Server = "localhost";
 				Client.Password = "secret";
 				Client.RegisterAccount = true;
@@ -103,11 +103,6 @@ namespace CalvaVan.Tests
 			}
 		}
 
-		private static string NewUser()
-		{
-			return "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
-		}
-
 		/// <summary>Made after Start: it keeps vcards in the program's data folder.</summary>
 		private Peer NewPeer(bool approve = true, ShowType show = ShowType.NONE, string status = null, string user = null)
 		{
@@ -123,7 +118,7 @@ namespace CalvaVan.Tests
 		private RosterForm Start(bool register = true, string password = "secret")
 		{
 			Sandbox.InitProgram();
-			Program.Account.JidString = NewUser() + "@localhost";
+			Program.Account.JidString = Sandbox.NewUser() + "@localhost";
 			Program.Account.Password = password;
 			Program.Account.RegisterThis = register;
 			Program.Account.NewMailNotification = Program.Account.AutoDiscoverProxy = false;
@@ -174,15 +169,9 @@ namespace CalvaVan.Tests
 			Assert.Equal(rows, Rows());
 		}
 
-		private static string History(IMForm chat)
-		{
-			return Sandbox.Get<TextBoxEx>(chat, "history").Text;
-		}
-
 		private IMForm WaitForChat(Jid contact, string text)
 		{
-			Assert.True(Ui.WaitFor(() => m_form.IMForms.ContainsKey(contact) && History(m_form.IMForms[contact]).Contains(text), 10), "no chat with " + text);
-			return m_form.IMForms[contact];
+			return Ui.WaitForChat(m_form, contact, text);
 		}
 
 		private static string AllText(Control control)
@@ -408,7 +397,7 @@ namespace CalvaVan.Tests
 			Assert.True(Ui.WaitFor(() => Sandbox.Get<PictureBox>(chat, "statusPictureBox").Image != null), "no typing icon");
 			bob.Say("Hi there");
 			WaitForChat(bob.Jid, "Hi there");
-			Assert.Matches("\t" + name + "\r\n(\\[.+\\] )?Hi there$", History(chat));
+			Assert.Matches("\t" + name + "\r\n(\\[.+\\] )?Hi there$", Ui.History(chat));
 			bob.WaitFor(p => p is Message && p.HasTag(typeof(Received)), "receipt");
 			Program.Settings.ChatStyle = ChatStyle.Precise;
 			bob.Say("Second");

@@ -26,11 +26,6 @@ namespace CalvaVan.Tests
 		private readonly List<XmppPacket> m_got = new List<XmppPacket>();
 		private RosterForm m_form;
 
-		private static string NewName()
-		{
-			return "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
-		}
-
 		/// <summary>
 		/// Starts the program's roster window as a fresh registered user (or as an existing one)
 		/// and goes online from the Connect key.
@@ -38,11 +33,11 @@ namespace CalvaVan.Tests
 		private JabberConnection Online(string user = null, Action setup = null)
 		{
 			Sandbox.InitProgram();
-			Program.Account.JidString = (user ?? NewName()) + "@localhost";
+			Program.Account.JidString = (user ?? Sandbox.NewUser()) + "@localhost";
 			Program.Account.Password = "secret";
 			Program.Account.RegisterThis = user == null;
 			Program.Account.ConnectServer = "127.0.0.1";
-			Program.Account.Resource = NewName();
+			Program.Account.Resource = Sandbox.NewUser();
 			Program.Settings.ShowOffline = true;
 			Program.Settings.RestoreStatus = false;
 			if (setup != null)
@@ -58,7 +53,7 @@ namespace CalvaVan.Tests
 		private JabberConnection Peer()
 		{
 			JabberConnection peer = new JabberConnection();
-			peer.Username = NewName();
+			peer.Username = Sandbox.NewUser();
 			peer.Server = "localhost";
 			peer.ConnectServer = "127.0.0.1";
 			peer.Port = 5222;
@@ -152,7 +147,7 @@ namespace CalvaVan.Tests
 		{
 			JabberConnection client = Online();
 			JabberConnection peer = Peer();
-			Jid room = new Jid(NewName() + "@conference.localhost");
+			Jid room = new Jid(Sandbox.NewUser() + "@conference.localhost");
 			client.RosterManager.AddRosterItem(room, null, null);
 			SelectInRoster(room);
 			Click(m_form, "conferenceModeMenuItem");
@@ -238,7 +233,7 @@ namespace CalvaVan.Tests
 		public void AgentsBrowseInfoAddRegisterAndUnregister()
 		{
 			JabberConnection client = Online();
-			Jid room = new Jid(NewName() + "@conference.localhost");
+			Jid room = new Jid(Sandbox.NewUser() + "@conference.localhost");
 			client.MucManager.JoinRoom(room, "me");
 			Unlock(client, room);
 
@@ -341,7 +336,7 @@ namespace CalvaVan.Tests
 				Assert.Contains(Strings.Get("PasswordChangeSuccess"), dialogs.MessageBoxTexts[0]);
 				Assert.Equal("newsecret", Program.Account.Password);
 				// A request the server refuses: another account's name.
-				m_form.Client.Username = NewName();
+				m_form.Client.Username = Sandbox.NewUser();
 				Click(m_form, "changePasswordMenuItem");
 				Assert.True(Ui.WaitFor(() => dialogs.Pending == 0), "no answer");
 				Assert.Contains(Strings.Get("PasswordChangeFailure"), dialogs.MessageBoxTexts[1]);
@@ -351,7 +346,7 @@ namespace CalvaVan.Tests
 
 		public void Dispose()
 		{
-			foreach (Form form in new List<Form>(Forms())) {
+			foreach (Form form in new List<Form>(Ui.OpenForms())) {
 				if (form != m_form)
 					form.Dispose();
 			}
@@ -367,10 +362,5 @@ namespace CalvaVan.Tests
 			m_peers.Clear();
 		}
 
-		private static IEnumerable<Form> Forms()
-		{
-			foreach (Form form in Application.OpenForms)
-				yield return form;
-		}
 	}
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using agsXMPP;
 using CalvaVan.IM;
 using CalvaVan.IM.UI;
 using CalvaVan.WindowsMobile;
@@ -44,6 +45,12 @@ namespace CalvaVan.Tests
 				CalvaVan.Serialization.SimpleSerializer.Save(s, Path.Combine(Program.DataDirectory, "nhim.xml"));
 			}
 			Assert.True((bool)Call(typeof(Program), "Init"));
+		}
+
+		/// <summary>A fresh account name, for a user registered in band.</summary>
+		public static string NewUser()
+		{
+			return "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
 		}
 
 		public static string SettingsPath
@@ -189,7 +196,7 @@ namespace CalvaVan.Tests
 			if (m_answers.Count == 0)
 				return;
 			KeyValuePair<Type, Action<Form>> answer = m_answers.Peek();
-			foreach (Form form in new List<Form>(EnumerateForms())) {
+			foreach (Form form in new List<Form>(Ui.OpenForms())) {
 				bool fits = answer.Key == null ? form.GetType().Name == "MessageBoxForm" : answer.Key.IsInstanceOfType(form);
 				if (fits && form.Visible && !m_answered.Contains(form)) {
 					m_answered.Add(form);
@@ -198,12 +205,6 @@ namespace CalvaVan.Tests
 					return;
 				}
 			}
-		}
-
-		private static IEnumerable<Form> EnumerateForms()
-		{
-			foreach (Form form in Application.OpenForms)
-				yield return form;
 		}
 
 		public void Dispose()
@@ -215,6 +216,25 @@ namespace CalvaVan.Tests
 
 	internal static class Ui
 	{
+		public static IEnumerable<Form> OpenForms()
+		{
+			foreach (Form form in Application.OpenForms)
+				yield return form;
+		}
+
+		public static string History(IMForm chat)
+		{
+			return Sandbox.Get<Control>(chat, "history").Text;
+		}
+
+		/// <summary>Waits for the roster's chat with the contact to show the text, and returns it.</summary>
+		public static IMForm WaitForChat(RosterForm roster, Jid contact, string text)
+		{
+			contact = new Jid(contact.Bare);
+			Assert.True(WaitFor(() => roster.IMForms.ContainsKey(contact) && History(roster.IMForms[contact]).Contains(text)), "no \"" + text + "\" in the chat with " + contact);
+			return roster.IMForms[contact];
+		}
+
 		/// <summary>
 		/// Pumps the test thread's messages until the condition holds or the time is out.
 		/// </summary>

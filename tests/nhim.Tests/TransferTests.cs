@@ -21,14 +21,8 @@ namespace CalvaVan.Tests
 		{
 			foreach (RosterForm roster in m_rosters)
 				roster.Client.Dispose();
-			foreach (Form form in new List<Form>(OpenForms()))
+			foreach (Form form in new List<Form>(Ui.OpenForms()))
 				form.Dispose();
-		}
-
-		private static IEnumerable<Form> OpenForms()
-		{
-			foreach (Form form in Application.OpenForms)
-				yield return form;
 		}
 
 		private static void Init(bool mail = false)
@@ -52,11 +46,6 @@ namespace CalvaVan.Tests
 			return roster;
 		}
 
-		private static string NewUser()
-		{
-			return "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
-		}
-
 		/// <summary>
 		/// The sender and the receiver online, the sender knowing the receiver's resource (a
 		/// directed presence) and the server's proxy (discovered), with a chat open to the receiver.
@@ -64,7 +53,7 @@ namespace CalvaVan.Tests
 		private IMForm Pair(out RosterForm sender, out RosterForm receiver)
 		{
 			Init();
-			RosterForm a = sender = Online(NewUser()), b = receiver = Online(NewUser());
+			RosterForm a = sender = Online(Sandbox.NewUser()), b = receiver = Online(Sandbox.NewUser());
 			Jid bob = new Jid(b.Client.MyJID.Bare);
 			b.Client.Send(new agsXMPP.protocol.client.Presence { To = new Jid(a.Client.MyJID.Bare) });
 			Assert.True(Ui.WaitFor(() => a.Client.Contacts[bob].LastResource != null && Program.Account.ProxyJid != null));
@@ -73,24 +62,12 @@ namespace CalvaVan.Tests
 			return a.IMForms[bob];
 		}
 
-		private static string History(IMForm chat)
-		{
-			return Sandbox.Get<Control>(chat, "history").Text;
-		}
-
-		private static IMForm WaitForChat(RosterForm roster, Jid contact, string text)
-		{
-			contact = new Jid(contact.Bare);
-			Assert.True(Ui.WaitFor(() => roster.IMForms.ContainsKey(contact) && History(roster.IMForms[contact]).Contains(text)), "no \"" + text + "\" in the chat with " + contact);
-			return roster.IMForms[contact];
-		}
-
 		/// <summary>Answers the next form shown whose type has this name (Mono's file dialog form is internal).</summary>
 		private static IDisposable WhenShown(string typeName, Action<Form> answer)
 		{
 			Timer timer = new Timer { Interval = 200 };
 			timer.Tick += delegate {
-				foreach (Form form in new List<Form>(OpenForms())) {
+				foreach (Form form in new List<Form>(Ui.OpenForms())) {
 					if (form.GetType().Name == typeName && form.Visible && timer.Enabled) {
 						timer.Stop();
 						answer(form);
@@ -129,9 +106,9 @@ namespace CalvaVan.Tests
 			string name = Path.GetFileName(path);
 			using (AnswerFileDialog(path)) {
 				Sandbox.Click(chat, Strings.Get("SendFile"));
-				WaitForChat(chat.RosterForm, chat.Contact, name);
+				Ui.WaitForChat(chat.RosterForm, chat.Contact, name);
 			}
-			IMForm offered = WaitForChat(receiver, chat.RosterForm.Client.MyJID, name);
+			IMForm offered = Ui.WaitForChat(receiver, chat.RosterForm.Client.MyJID, name);
 			offered.ShowAndActivate();
 			return offered;
 		}
@@ -155,9 +132,9 @@ namespace CalvaVan.Tests
 			string target = Path.Combine(Program.DataDirectory, "saved as.bin");
 			using (AnswerFileDialog(target))
 				AnswerOffer(bobChat, "photo.bin", "Accept");
-			WaitForChat(alice, bob.Client.MyJID, Strings.Get("FileSucceeded"));
-			WaitForChat(bob, alice.Client.MyJID, Strings.Get("FileSucceeded"));
-			Assert.Contains(Strings.Get("FileAccepted"), History(chat));
+			Ui.WaitForChat(alice, bob.Client.MyJID, Strings.Get("FileSucceeded"));
+			Ui.WaitForChat(bob, alice.Client.MyJID, Strings.Get("FileSucceeded"));
+			Assert.Contains(Strings.Get("FileAccepted"), Ui.History(chat));
 			Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
 			Assert.Empty(alice.FileTransfers);
 			Assert.Empty(bob.FileTransfers);
@@ -170,8 +147,8 @@ namespace CalvaVan.Tests
 			IMForm chat = Pair(out alice, out bob);
 			IMForm bobChat = Offer(chat, bob, NewFile("declined.txt", 1000));
 			AnswerOffer(bobChat, "declined.txt", "Reject");
-			WaitForChat(alice, bob.Client.MyJID, Strings.Get("FileRejected"));
-			Assert.DoesNotContain(Strings.Get("FileFailed"), History(chat));
+			Ui.WaitForChat(alice, bob.Client.MyJID, Strings.Get("FileRejected"));
+			Assert.DoesNotContain(Strings.Get("FileFailed"), Ui.History(chat));
 
 			// The file shrinks after the offer: the stream ends before the size offered.
 			string source = NewFile("shrunk.bin", 100000);
@@ -181,9 +158,9 @@ namespace CalvaVan.Tests
 			string target = Path.Combine(Program.DataDirectory, "part.bin");
 			using (AnswerFileDialog(target))
 				AnswerOffer(bobChat, "shrunk.bin", "Accept");
-			WaitForChat(alice, bob.Client.MyJID, Strings.Get("FileFailed"));
-			WaitForChat(bob, alice.Client.MyJID, Strings.Get("FileFailed"));
-			Assert.DoesNotContain(Strings.Get("FileSucceeded"), History(chat) + History(bobChat));
+			Ui.WaitForChat(alice, bob.Client.MyJID, Strings.Get("FileFailed"));
+			Ui.WaitForChat(bob, alice.Client.MyJID, Strings.Get("FileFailed"));
+			Assert.DoesNotContain(Strings.Get("FileSucceeded"), Ui.History(chat) + Ui.History(bobChat));
 			Assert.Empty(alice.FileTransfers);
 			Assert.Empty(bob.FileTransfers);
 		}
@@ -193,8 +170,8 @@ namespace CalvaVan.Tests
 		{
 			Init();
 			Program.Account.ProxyJid = new Jid("noproxy.localhost");
-			RosterForm roster = Online(NewUser());
-			Jid contact = new Jid(NewUser() + "@localhost");
+			RosterForm roster = Online(Sandbox.NewUser());
+			Jid contact = new Jid(Sandbox.NewUser() + "@localhost");
 			roster.IMForms.Add(contact);
 			using (Dialogs dialogs = new Dialogs().ThenMessageBox(DialogResult.OK)) {
 				Sandbox.Click(roster.IMForms[contact], Strings.Get("SendFile"));
@@ -207,7 +184,7 @@ namespace CalvaVan.Tests
 		[Fact]
 		public void NewMailIsShownWithTheCountOfNewerMailOnly()
 		{
-			string user = NewUser();
+			string user = Sandbox.NewUser();
 			string dir = Path.Combine(Environment.GetEnvironmentVariable("NHIM_PROSODY_DATA") ?? "/tmp/nhim-prosody", "mail");
 			string list = Path.Combine(dir, user + ".txt");
 			Directory.CreateDirectory(dir);
@@ -219,19 +196,19 @@ namespace CalvaVan.Tests
 				Init(true);
 				RosterForm roster = Online(user);
 				Jid server = new Jid("localhost");
-				IMForm chat = WaitForChat(roster, server, string.Format(Strings.Get("NewMailArrived"), 2, "file://"));
+				IMForm chat = Ui.WaitForChat(roster, server, string.Format(Strings.Get("NewMailArrived"), 2, "file://"));
 
 				// A mail added while online is pushed; only it is counted.
 				File.AppendAllText(list, (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds + " erin@example.org News\n");
-				WaitForChat(roster, server, string.Format(Strings.Get("NewMailArrived"), 1, "file://"));
+				Ui.WaitForChat(roster, server, string.Format(Strings.Get("NewMailArrived"), 1, "file://"));
 
 				// A change without newer mail is asked about, and nothing is shown.
-				string shown = History(chat);
+				string shown = Ui.History(chat);
 				DateTime? asked = Sandbox.Get<DateTime?>(roster, "lastMailTime");
 				File.AppendAllText(list, (now - 10000) + " frank@example.org Old\n");
 				Assert.True(Ui.WaitFor(() => !asked.Equals(Sandbox.Get<DateTime?>(roster, "lastMailTime"))), "no mail query after the push");
 				Ui.WaitFor(() => false, 1);
-				Assert.Equal(shown, History(chat));
+				Assert.Equal(shown, Ui.History(chat));
 			} finally {
 				File.Delete(list);
 			}

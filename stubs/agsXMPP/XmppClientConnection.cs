@@ -1,5 +1,6 @@
 // Stands in for agsXMPP (the XMPP library): the client connection. Reads the stream on its own
-// thread and raises every event there.
+// thread and raises every event there, but for OnSocketError and OnClose when the runtime's
+// shutdown aborts that thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -105,7 +106,7 @@ namespace agsXMPP
 		public event XmlHandler OnReadXml;
 		/// <summary>Raw text as written to the socket.</summary>
 		public event XmlHandler OnWriteXml;
-		/// <summary>Raised once the socket is closed (only when it had been connected).</summary>
+		/// <summary>Raised once the socket is closed (only when it had been connected, and not at shutdown).</summary>
 		public event ObjectHandler OnClose;
 		public event ErrorHandler OnSocketError;
 		public event XmppConnectionStateHandler OnXmppConnectionStateChanged;
@@ -164,7 +165,7 @@ namespace agsXMPP
 				while (ReadStream()) {
 				}
 			} catch (Exception ex) {
-				if (!m_closing && !m_eof && (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
+				if (!m_closing && !m_eof && !Environment.HasShutdownStarted && (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
 					&& OnSocketError != null) {
 					OnSocketError(this, ex);
 				}
@@ -180,7 +181,7 @@ namespace agsXMPP
 				m_client = null;
 				Authenticated = false;
 				SetState(XmppConnectionState.Disconnected);
-				if (connected && OnClose != null) {
+				if (connected && OnClose != null && !Environment.HasShutdownStarted) {
 					OnClose(this);
 				}
 			}

@@ -1130,18 +1130,19 @@ namespace CalvaVan.IM.UI {
 						// end.
 						if (pos == HistoryText.Length) {
 							linkStartIndex = HistoryText.LastIndexOfAny( StringsUtility.Whitespace, HistoryText.Length - 1 ) + 1;
-							linkEndIndex = HistoryText.Length - 1;
+							linkEndIndex = HistoryText.Length;
 						} else {
 							linkStartIndex = HistoryText.LastIndexOfAny( StringsUtility.Whitespace, pos ) + 1;
 							linkEndIndex = HistoryText.IndexOfAny( StringsUtility.Whitespace, pos );
 						}
 
 						if (linkEndIndex == -1) {
-							linkEndIndex = HistoryText.Length - 1;
+							linkEndIndex = HistoryText.Length;
 						}
 
-						// Both link indexes are inclusive, so one is added to get the length.
-						int linkLength = linkEndIndex - linkStartIndex + 1;
+						// The end index is the separator after the link, or the end of the text. With the
+						// caret on a separator the start lies past it, and the link is empty.
+						int linkLength = Math.Max( 0, linkEndIndex - linkStartIndex );
 						string link = HistoryText.Substring( linkStartIndex, linkLength );
 
 						if (Uri.IsWellFormedUriString( link, UriKind.Absolute )) {

@@ -33,6 +33,8 @@ VirtualHost "localhost"
 
 Component "conference.localhost" "muc"
 	restrict_room_creation = false
+	-- A room made by a plain join opens at once, without its owner submitting a configuration.
+	muc_room_locking = false
 
 Component "proxy.localhost" "proxy65"
 	proxy65_address = "127.0.0.1"

@@ -98,16 +98,14 @@ namespace CalvaVan.Tests
 		}
 
 		/// <summary>
-		/// Created by a join, a room stays locked until its owner accepts the defaults (an
-		/// instant room).
+		/// The owner's configuration makes a room public, so that the service lists it among its items.
 		/// </summary>
-		private static void Unlock(JabberConnection client, Jid room)
+		private static void Publish(JabberConnection client, Jid room)
 		{
 			IQ iq = new IQ(IqType.set, null, room);
 			Element query = new Element("query", null, "http://jabber.org/protocol/muc#owner");
 			Element x = new Element("x", null, "jabber:x:data");
 			x.SetAttribute("type", "submit");
-			// Listed among the service's items.
 			x.AddChild(Field("FORM_TYPE", "http://jabber.org/protocol/muc#roomconfig"));
 			x.AddChild(Field("muc#roomconfig_publicroom", "1"));
 			query.AddChild(x);
@@ -163,7 +161,7 @@ namespace CalvaVan.Tests
 			}
 			IMForm chat = m_form.IMForms[room];
 			Assert.True(Ui.WaitFor(() => client.Contacts[room].LastResource == "boss"), "not joined");
-			Unlock(client, room);
+			// A room made by the join opens to others at once.
 			peer.MucManager.JoinRoom(room, "guest");
 			Assert.True(Ui.WaitFor(() => client.Contacts[room].LastResource == "guest"), "guest not seen");
 
@@ -235,7 +233,7 @@ namespace CalvaVan.Tests
 			JabberConnection client = Online();
 			Jid room = new Jid(Sandbox.NewUser() + "@conference.localhost");
 			client.MucManager.JoinRoom(room, "me");
-			Unlock(client, room);
+			Publish(client, room);
 
 			AgentsForm agents = OpenAgents(room);
 			Click(agents, "addMenuItem");

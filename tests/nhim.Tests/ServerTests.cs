@@ -199,6 +199,9 @@ namespace CalvaVan.Tests
 		private AgentsForm OpenAgents(Jid room)
 		{
 			AgentsForm agents = new AgentsForm(m_form);
+			// The first browse waits for the window, so no answer changes the list before it has one.
+			System.Threading.Thread.Sleep(500);
+			Assert.Equal(0, agents.ItemDictionary.Count);
 			agents.Show();
 			DiscoItem service = null;
 			Assert.True(Ui.WaitFor(() => (service = Item(agents, "conference.localhost")) != null), "no MUC service");

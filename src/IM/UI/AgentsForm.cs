@@ -167,7 +167,9 @@ namespace CalvaVan.IM.UI
 			Address = Client.MyJID.Server;
 			BuildMenu();
 			EnableItems();
-			BrowseCurrent();
+			// Posted once shown: under Mono the form has no handle before, and the browse's
+			// callbacks would change the list on the network thread.
+			Load += delegate { BeginInvoke(new CalvaVan.Utility.MethodInvoker(BrowseCurrent)); };
 		}
 
 		private void InitializeComponentExtra()

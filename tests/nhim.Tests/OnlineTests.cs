@@ -174,6 +174,32 @@ namespace CalvaVan.Tests
 			return Ui.WaitForChat(m_form, contact, text);
 		}
 
+		/// <summary>
+		/// Presses Return in the chat's history with the caret at pos; true when the link started was
+		/// exactly http://example.org/page. Mono looks for it as a program in the working folder
+		/// first, and a script there by that name leaves a mark.
+		/// </summary>
+		private static bool LaunchesLink(IMForm chat, int pos)
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "nhim-tests", Guid.NewGuid().ToString("N"));
+			string mark = Path.Combine(folder, "launched");
+			string script = Path.Combine(folder, "http:", "example.org", "page");
+			Directory.CreateDirectory(Path.GetDirectoryName(script));
+			File.WriteAllText(script, "#!/bin/sh\ntouch '" + mark + "'\n");
+			System.Diagnostics.Process.Start("chmod", "+x '" + script + "'").WaitForExit();
+			string cwd = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = folder;
+			try {
+				TextBox history = Sandbox.Get<TextBox>(chat, "history");
+				history.Focus();
+				history.SelectionStart = pos;
+				Sandbox.Call(chat, "IMForm_KeyDown", history, new KeyEventArgs(Keys.Return));
+			} finally {
+				Environment.CurrentDirectory = cwd;
+			}
+			return Ui.WaitFor(() => File.Exists(mark), 5);
+		}
+
 		private static string AllText(Control control)
 		{
 			return control.Controls.Cast<Control>().Aggregate(control.Text, (text, child) => text + "\n" + AllText(child));
@@ -398,6 +424,11 @@ namespace CalvaVan.Tests
 			bob.Say("Hi there");
 			WaitForChat(bob.Jid, "Hi there");
 			Assert.Matches("\t" + name + "\r\n(\\[.+\\] )?Hi there$", Ui.History(chat));
+			// Return in the history starts the link under the caret, before a space or at the end.
+			bob.Say("see http://example.org/page for http://example.org/page");
+			string text = Ui.History(WaitForChat(bob.Jid, "for http"));
+			Assert.True(LaunchesLink(chat, text.IndexOf("page for")));
+			Assert.True(LaunchesLink(chat, text.Length));
 			bob.WaitFor(p => p is Message && p.HasTag(typeof(Received)), "receipt");
 			Program.Settings.ChatStyle = ChatStyle.Precise;
 			bob.Say("Second");

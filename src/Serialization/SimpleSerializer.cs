@@ -272,6 +272,9 @@ namespace CalvaVan.Serialization
 
 				case SaveKind.Array:
 					Array array = (Array)propertyValue;
+					// A null array is not saved, so loading leaves the property as it is.
+					if (array == null)
+						return false;
 					foreach (object item in array)
 					{
 						XmlNode subnode = doc.CreateElement("property");
@@ -355,8 +358,8 @@ namespace CalvaVan.Serialization
 
 		private static string EnumToString(object value)
 		{
-			// Negative values are stored as integers, all others by name.
-			int intValue = (int)value;
+			// Negative values are stored as integers, all others by name, whatever the underlying type.
+			long intValue = Convert.ToInt64(value);
 			if (intValue >= 0)
 			{
 				return value.ToString();
@@ -390,6 +393,7 @@ namespace CalvaVan.Serialization
 						item.Append(s[i]);
 					}
 				}
+				result.Add(item.ToString());
 			}
 
 			return result.ToArray();

@@ -2,12 +2,37 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using CalvaVan.IM.UI;
+using CalvaVan.Serialization;
 using Xunit;
 
 namespace CalvaVan.Tests
 {
 	public class ProgramTests
 	{
+		public enum Small : byte { One = 1, Two }
+		public enum Wide : long { Minus = -5 }
+
+		public class OtherSettings
+		{
+			[SimpleSerializer.Saved] public Small Small { get; set; }
+			[SimpleSerializer.Saved] public Wide Wide { get; set; }
+			[SimpleSerializer.Saved] public string[] Lines { get; set; }
+		}
+
+		[Fact]
+		public void EnumsOfOtherTypesAndANullArraySaveAndLoad()
+		{
+			OtherSettings saved = new OtherSettings { Small = Small.Two, Wide = Wide.Minus }, loaded = new OtherSettings();
+			using (MemoryStream stream = new MemoryStream()) {
+				SimpleSerializer.Save(saved, stream);
+				stream.Position = 0;
+				SimpleSerializer.Load(loaded, stream, false);
+			}
+			Assert.Equal(Small.Two, loaded.Small);
+			Assert.Equal(Wide.Minus, loaded.Wide);
+			Assert.Null(loaded.Lines);
+		}
+
 		[Fact]
 		public void FirstStartWithoutSettingsFileGivesDefaults()
 		{

@@ -341,7 +341,7 @@ namespace CalvaVan.WindowsMobile
 
 			public bool Remove(KeyValuePair<T, string> item)
 			{
-				return this.Remove(item.Key);
+				return Contains(item) && this.Remove(item.Key);
 			}
 
 			#endregion

@@ -18,6 +18,7 @@ namespace CalvaVan.WindowsMobile
 			// not depend on the freed GDI handle.
 			Image origImage = System.Drawing.Image.FromHbitmap(imageHandle);
 			Image clone = (Image)origImage.Clone();
+			origImage.Dispose();
 			DeleteObject(imageHandle);
 			return clone;
 		}

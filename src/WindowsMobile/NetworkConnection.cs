@@ -60,9 +60,9 @@ namespace CalvaVan.WindowsMobile
             FixStatus();
             if (handle == IntPtr.Zero)
             {
-                Guid destination = GetDestination(String.Format("http://{0}/", m_uri));
                 try
                 {
+                    Guid destination = GetDestination(String.Format("http://{0}/", m_uri));
                     CONNMGR_STATUS status;
                     // The handle is stored even when the status is not CONNECTED, so a non-zero
                     // handle may still be released later by Disconnect.
@@ -118,6 +118,7 @@ namespace CalvaVan.WindowsMobile
                         case CONNMGR_STATUS.CONNECTIONDISABLED:
                         case CONNMGR_STATUS.NOPATHTODESTINATION:
                         case CONNMGR_STATUS.UNKNOWN:
+                            ConnMgrReleaseConnection(handle, 0);
                             handle = IntPtr.Zero;
                             break;
                     }
@@ -246,22 +247,22 @@ namespace CalvaVan.WindowsMobile
             public CONNMGR_PRIORITY dwPriority;
             public int bExclusive;
             public int bDisabled;
+            public Guid guidDestNet = Guid.Empty;
+            public IntPtr hWnd = IntPtr.Zero;
             public int uMsg;
             public int lParam;
             public int ulMaxCost;
             public int ulMinRcvBw;
             public int ulMaxConnLatency;
-            public Guid guidDestNet = Guid.Empty;
-            public IntPtr hWnd = IntPtr.Zero;
             public CONNMGR_CONNECTIONINFO()
             {
             }
         }
 
         /// <summary>
-        /// Backed by long to line up with the out status parameters of the status calls.
+        /// Backed by int, as the status calls write a 32-bit DWORD.
         /// </summary>
-        enum CONNMGR_STATUS : long
+        enum CONNMGR_STATUS : int
         {
             UNKNOWN = 0x00,
             CONNECTED = 0x10,

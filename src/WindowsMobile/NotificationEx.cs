@@ -258,7 +258,7 @@ namespace CalvaVan.WindowsMobile
 					myData.grfFlags |= SHNF.CRITICAL;
 				else
 					myData.grfFlags &= ~SHNF.CRITICAL;
-				UpdateMe(SHNUM.PRIORITY);
+				UpdateMe(SHNUM.FLAGS);
 			}
 		}
 
@@ -287,7 +287,7 @@ namespace CalvaVan.WindowsMobile
 					myData.grfFlags |= SHNF.STRAIGHTTOTRAY;
 				else
 					myData.grfFlags &= ~SHNF.STRAIGHTTOTRAY;
-				UpdateMe(SHNUM.PRIORITY | SHNUM.DURATION);
+				UpdateMe(SHNUM.PRIORITY | SHNUM.DURATION | SHNUM.FLAGS);
 			}
 		}
 
@@ -309,7 +309,7 @@ namespace CalvaVan.WindowsMobile
 
 		internal int ID
 		{
-			get { return myData.lParam; }
+			get { return myData.dwID; }
 		}
 
         private bool m_shown;
@@ -338,10 +338,9 @@ namespace CalvaVan.WindowsMobile
                 else
                     myData.grfFlags ^= SHNF.TITLETIME & myData.grfFlags;
 
-                // Shown follows the balloon state reported by the shell, which is not the same as
-                // Visible.
-                if (Shown)
-                    SHNotificationUpdate(SHNUM.FLAGS, myData);
+                // Sent while the notification is visible, also in the tray after its balloon
+                // (Shown) is dismissed.
+                UpdateMe(SHNUM.FLAGS);
             }
         }
 
@@ -358,8 +357,7 @@ namespace CalvaVan.WindowsMobile
                 if (value != Spinners)
                     myData.grfFlags ^= SHNF.SPINNERS;
 
-                if (Shown)
-                    SHNotificationUpdate(SHNUM.FLAGS, myData);
+                UpdateMe(SHNUM.FLAGS);
             }
         }
 		#endregion

@@ -45,6 +45,13 @@ namespace CalvaVan.WindowsMobile
 
 		public float Margin { get; set; }
 
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				measureGraphics.Dispose();
+			base.Dispose(disposing);
+		}
+
 		protected float NextControlY { get; private set; }
 
 		private float MeasureHeight(string s)
@@ -264,12 +271,13 @@ namespace CalvaVan.WindowsMobile
 			{
 				((CheckBox)control).Checked = (bool)value;
 			}
-			else if (valueType.IsEnum)
+			else if ((Nullable.GetUnderlyingType(valueType) ?? valueType).IsEnum)
 			{
 				// The selected index is the value's position among the enum's public fields,
-				// assuming that matches the combo's item order.
-				FieldInfo[] fields = valueType.GetFields(BindingFlags.Static | BindingFlags.Public);
-				object[] fieldValues = new object[fields.Length];
+				// assuming that matches the combo's item order; a null value selects the null
+				// entry of a Nullable<enum>, after them.
+				FieldInfo[] fields = (Nullable.GetUnderlyingType(valueType) ?? valueType).GetFields(BindingFlags.Static | BindingFlags.Public);
+				object[] fieldValues = new object[fields.Length + 1];
 				for (int i = 0; i < fields.Length; i++)
 					fieldValues[i] = fields[i].GetValue(null);
 				((ComboBox)control).SelectedIndex = Array.IndexOf<object>(fieldValues, value);

@@ -94,9 +94,19 @@ void SystemIdleTimerReset(void)
 {
 }
 
-/* cellcore: a single network, always connected. */
+/* cellcore: a single network, always connected; every URL maps to it. */
 
 #define CONNMGR_STATUS_CONNECTED 0x10
+#define CONNMGR_STATUS_NOPATHTODESTINATION 0x24
+#define E_FAIL ((int)0x80004005)
+
+/* The head of the native CONNMGR_CONNECTIONINFO, up to the destination network. */
+typedef struct
+{
+	uint32_t cbSize, dwParams, dwFlags, dwPriority;
+	int32_t bExclusive, bDisabled;
+	GUID guidDestNet;
+} CONNMGR_CONNECTIONINFO;
 
 int ConnMgrMapURL(const wchar16 *url, GUID *guid, void *index)
 {
@@ -105,16 +115,23 @@ int ConnMgrMapURL(const wchar16 *url, GUID *guid, void *index)
 	return 0;
 }
 
-/* The status is written as 8 bytes: NetworkConnection declares it as a long-backed enum. */
-int ConnMgrEstablishConnectionSync(const void *info, void **connection, uint32_t timeout, int64_t *status)
+/* Connects to the destination network only when it is the one network above. */
+int ConnMgrEstablishConnectionSync(const CONNMGR_CONNECTIONINFO *info, void **connection, uint32_t timeout, uint32_t *status)
 {
+	GUID network;
+	ConnMgrMapURL(NULL, &network, NULL);
+	if (memcmp(&info->guidDestNet, &network, sizeof(GUID)) != 0) {
+		fprintf(stderr, "network: no path to destination\n");
+		*status = CONNMGR_STATUS_NOPATHTODESTINATION;
+		return E_FAIL;
+	}
 	fprintf(stderr, "network: connected\n");
 	*connection = (void *)1;
 	*status = CONNMGR_STATUS_CONNECTED;
 	return 0;
 }
 
-int ConnMgrConnectionStatus(void *connection, int64_t *status)
+int ConnMgrConnectionStatus(void *connection, uint32_t *status)
 {
 	*status = CONNMGR_STATUS_CONNECTED;
 	return 0;

@@ -215,6 +215,8 @@ namespace CalvaVan.Tests
 					steps.Add(((JabberConnection)sender).ConnectionStatus);
 			};
 			Label info = Sandbox.Get<Label>(form, "infoLabel");
+			// A last presence that the presence box does not list.
+			Program.Settings.LastPresence = new Presence(ShowType.away, "not listed");
 
 			Click(form, S("Connect"));
 			Assert.True(info.Visible);
@@ -224,6 +226,7 @@ namespace CalvaVan.Tests
 			Assert.Equal("Network Connecting LoggingIn Online", string.Join(" ", steps));
 			Assert.False(info.Visible);
 			Assert.False(Program.Account.RegisterThis);
+			Assert.Equal("not listed", form.Client.Presence.Status);
 
 			ComboBoxEx box = Sandbox.Get<ComboBoxEx>(form, "presenceComboBox");
 			box.SelectedIndex = 0;
@@ -401,7 +404,7 @@ namespace CalvaVan.Tests
 		{
 			RosterForm form = Start();
 			Peer bob = NewPeer();
-			Program.Settings.SaveLogs = Program.Settings.RequestMessageDeliveryReport = true;
+			Program.Settings.RequestMessageDeliveryReport = true;
 			Program.Settings.QuickText = new[] { "On my way" };
 			Program.Settings.ChatStyle = ChatStyle.Clear;
 			GoOnline();
@@ -415,6 +418,12 @@ namespace CalvaVan.Tests
 			Assert.True(chat.Visible);
 			Click(chat, "On my way");
 			bob.WaitFor(p => p is Message && ((Message)p).Chatstate == Chatstate.composing, "typing notice");
+			// No log item without a log file; a message that arrives while typing leaves the key sending.
+			TextBoxEx message = Sandbox.Get<TextBoxEx>(chat, "message");
+			message.Text = "";
+			Assert.Null(Sandbox.FindMenuItem(chat.Menu.MenuItems, S("ShowLogsText")));
+			message.Text = "On my way";
+			Program.Settings.SaveLogs = true;
 			Click(chat, S("SendIMText"));
 			bob.WaitFor(p => p is Message && ((Message)p).Body == "On my way" && p.HasTag(typeof(Request)), "message");
 			WaitForChat(bob.Jid, "On my way (" + S("Delivered") + ")");
@@ -424,6 +433,11 @@ namespace CalvaVan.Tests
 			bob.Say("Hi there");
 			WaitForChat(bob.Jid, "Hi there");
 			Assert.Matches("\t" + name + "\r\n(\\[.+\\] )?Hi there$", Ui.History(chat));
+			message.Text = "Draft";
+			bob.Say("While typing");
+			WaitForChat(bob.Jid, "While typing");
+			Click(chat, S("SendIMText"));
+			bob.WaitFor(p => p is Message && ((Message)p).Body == "Draft", "message typed before");
 			// Return in the history starts the link under the caret, before a space or at the end.
 			bob.Say("see http://example.org/page for http://example.org/page");
 			string text = Ui.History(WaitForChat(bob.Jid, "for http"));

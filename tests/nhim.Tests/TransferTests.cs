@@ -129,7 +129,9 @@ namespace CalvaVan.Tests
 			string source = NewFile("photo.bin", 300000);
 			IMForm bobChat = Offer(chat, bob, source);
 
-			string target = Path.Combine(Program.DataDirectory, "saved as.bin");
+			// A larger file of that name is replaced once the user agrees.
+			string target = NewFile("saved as.bin", 400000);
+			using (new Dialogs().ThenMessageBox(DialogResult.Yes))
 			using (AnswerFileDialog(target))
 				AnswerOffer(bobChat, "photo.bin", "Accept");
 			Ui.WaitForChat(alice, bob.Client.MyJID, Strings.Get("FileSucceeded"));

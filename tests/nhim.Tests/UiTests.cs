@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Resources;
 using System.Windows.Forms;
 using agsXMPP;
@@ -119,6 +120,7 @@ namespace CalvaVan.Tests
 						Ui.Ok(f);
 						stayedOpen = f.Visible && dialogs.MessageBoxTexts.Count == 1;
 						Ui.SetOption(f, "JidString", "someone@localhost");
+						Ui.SetOption(f, "Password", "pa55word");
 						Ui.SetOption(f, "Priority", 7);
 						Ui.Ok(f);
 					}))).ThenMessageBox(DialogResult.OK);
@@ -128,6 +130,10 @@ namespace CalvaVan.Tests
 				Assert.Equal("someone@localhost", Sandbox.SavedSettings().Account.JidString);
 				Assert.Equal(7, Sandbox.SavedSettings().Account.Priority);
 				Assert.NotNull(roster.Client);
+				// The password is saved encrypted, neither plain nor Base64-encoded.
+				Assert.Equal("pa55word", Sandbox.SavedSettings().Account.Password);
+				Assert.DoesNotContain("pa55word", File.ReadAllText(Sandbox.SettingsPath));
+				Assert.DoesNotContain("cGE1NXdvcmQ", File.ReadAllText(Sandbox.SettingsPath));
 
 				using (new Dialogs().Then<OptionsForm>(f => {
 					Ui.SetOption(f, "Priority", 9);
@@ -138,6 +144,24 @@ namespace CalvaVan.Tests
 				Assert.Equal(7, Program.Account.Priority);
 				Assert.Equal(7, Sandbox.SavedSettings().Account.Priority);
 			}
+			// An older settings file with the Base64-encoded password still loads.
+			File.WriteAllText(Sandbox.SettingsPath, "<settings><property name=\"Account\"><property name=\"EncodedPassword\" value=\"c2VjcmV0\" /></property></settings>");
+			Assert.Equal("secret", Sandbox.SavedSettings().Account.Password);
+		}
+
+		[Fact]
+		public void NullableEnumOptionSelectsItsValueOrTheNullEntry()
+		{
+			Sandbox.InitProgram();
+			using (LocalizableObjectDisplayForm form = new LocalizableObjectDisplayForm()) {
+				form.AddOption("Status", ShowType.away, typeof(ShowType?));
+				Assert.Equal(ShowType.away, form["Status"]);
+				form.AddOption("Status", null, typeof(ShowType?));
+				Assert.Null(form["Status"]);
+			}
+			// A key without a string is no string.
+			string text;
+			Assert.False(Strings.TryGet("NoSuchString", out text));
 		}
 
 		[Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 using agsXMPP;
 using CalvaVan.Serialization;
 using CalvaVan.Utility;
@@ -90,9 +92,8 @@ namespace CalvaVan.IM.UI
 
 		/// <summary>
 		/// Gets or sets the Base64-encoded version of <see cref="Password"/>.
-		/// For the purposes of serialization only.
+		/// Read from older settings files only; <see cref="ProtectedPassword"/> is saved instead.
 		/// </summary>
-		[SimpleSerializer.SavedAttribute]
 		public String EncodedPassword
 		{
 			get
@@ -109,6 +110,38 @@ namespace CalvaVan.IM.UI
 			set
 			{
 				Password = value == null ? null : StringsUtility.FromBase64(value);
+			}
+		}
+
+		/// <summary>
+		/// Gets or sets <see cref="Password"/> encrypted for the current user.
+		/// For the purposes of serialization only.
+		/// </summary>
+		[SimpleSerializer.SavedAttribute]
+		public String ProtectedPassword
+		{
+			get
+			{
+				if (Password != null)
+				{
+					return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), null, DataProtectionScope.CurrentUser));
+				}
+				else
+				{
+					return null;
+				}
+			}
+			set
+			{
+				try
+				{
+					Password = value == null ? null : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+				}
+				catch (CryptographicException)
+				{
+					// Encrypted for another user or device: the password is asked for again.
+					Password = null;
+				}
 			}
 		}
 
@@ -336,10 +369,12 @@ namespace CalvaVan.IM.UI
 
 				try
 				{
-					if (m_connectPort != null)
+					// A server string with more than one colon leaves no port.
+					if (m_connectPort == null)
 					{
-						Int32.Parse(m_connectPort);
+						return false;
 					}
+					Int32.Parse(m_connectPort);
 					return true;
 				}
 				catch (OverflowException)

@@ -63,9 +63,9 @@ namespace CalvaVan.IM.UI {
 			}
 
 			/// <summary>
-			/// Reads the arguments that follow the command word. A nick is required and makes the
-			/// call fail if absent; a JID is optional and stays null when the text ends; whatever
-			/// is left becomes the comment. Returns false only when a needed nick is missing.
+			/// Reads the arguments that follow the command word. A nick or a JID is required and
+			/// makes the call fail if absent; whatever is left becomes the comment. Returns false
+			/// only when a needed nick or JID is missing.
 			/// </summary>
 			public bool Extract(string text, int startIndex, out string nick, out Jid jid, out string comment) {
 				jid = null;
@@ -84,7 +84,7 @@ namespace CalvaVan.IM.UI {
 					if (startIndex < text.Length) {
 						jid = new Jid(ExtractWord(text, startIndex, out startIndex));
 					} else {
-						jid = null;
+						return false;
 					}
 				}
 
@@ -309,7 +309,10 @@ namespace CalvaVan.IM.UI {
 				if (IsConference) {
 					sendMenu.MenuItems.Add( mucCommandsMenu );
 				}
-				sendMenu.MenuItems.Add( showLogsMenuItem );
+				// The log item is offered only once a log file for this contact exists.
+				if (File.Exists( LogFileName )) {
+					sendMenu.MenuItems.Add( showLogsMenuItem );
+				}
 
 				// File transfers
 
@@ -428,10 +431,6 @@ namespace CalvaVan.IM.UI {
 			}
 
 			UpdateSendMenu();
-			// The log item is offered only once a log file for this contact exists.
-			if (!File.Exists(LogFileName)) {
-				sendMenu.MenuItems.Remove(showLogsMenuItem);
-			}
 			message.AfterKeyDown += new KeyEventHandler(Handlers.TextBoxTabHandler);
 
 			KeyPreview = true;
@@ -660,8 +659,9 @@ namespace CalvaVan.IM.UI {
 							msgTime, fromName, text ) );
 					}
 
-					// Shows the log item once the first log line has been written.
-					if (!sendMenu.MenuItems.Contains( showLogsMenuItem )) {
+					// Shows the log item once the first log line has been written, unless a message
+					// is being typed and the menu sends it.
+					if (IsMessageEmpty && !sendMenu.MenuItems.Contains( showLogsMenuItem )) {
 						sendMenu.MenuItems.Add( showLogsMenuItem );
 					}
 				}
@@ -803,7 +803,7 @@ namespace CalvaVan.IM.UI {
 			// begins receiving right away.
 			BeginInvoke((Action<FileTransfer>)AcceptFile, ft);
 
-			FileStream fs = File.OpenWrite(fileName);
+			FileStream fs = File.Create(fileName);
 			ft.BeginReceiveStream( Client, fs );
 		}
 
@@ -898,7 +898,7 @@ namespace CalvaVan.IM.UI {
 					photoPictureBox.Top = (maxPictureWidth - photoPictureBox.Height) / 2;
 				} else {
 					photoPictureBox.SizeMode = PictureBoxSizeMode.Normal;
-					photoPictureBox.Left = noticeLabel.Right + (maxPictureWidth - photo.Width) / 2;
+					photoPictureBox.Left = Width - maxPictureWidth + (maxPictureWidth - photo.Width) / 2;
 					photoPictureBox.Top = (maxPictureWidth - photo.Height) / 2;
 					photoPictureBox.Width = photo.Width;
 					photoPictureBox.Height = photo.Height;

@@ -35,7 +35,7 @@ namespace CalvaVan.IM.UI
 			if (args.Length == 1)
 				m_settingsFileName = args[0];
 
-			if (!Init())
+			if (!Init() || !CheckCFVersion())
 				return;
 
 			try

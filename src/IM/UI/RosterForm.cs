@@ -1516,11 +1516,15 @@ namespace CalvaVan.IM.UI
 		}
 
 		/// <summary>
-		/// Runs on a thread-pool thread when the timer fires. It handles a snapshot of the queue
-		/// and removes each contact after updating it.
+		/// Runs on the UI thread, posted there when the timer fires on a thread-pool thread. It
+		/// handles a snapshot of the queue and removes each contact after updating it.
 		/// </summary>
 		private void RosterUpdateScheduled(object state)
 		{
+			if (InvokeRequired) {
+				BeginInvoke(new WaitCallback(RosterUpdateScheduled), state);
+				return;
+			}
 			roster.BeginUpdate();
 			foreach (Jid contact in updatedContacts.ToArray()) {
 				UpdateRosterItem(contact);
@@ -2167,7 +2171,7 @@ namespace CalvaVan.IM.UI
 			if (!suppressPresenceUpdate) {
 				foreach (object item in presenceComboBox.Items) {
 					PresenceListItem listItem = item as PresenceListItem;
-					if (PresenceEquals(listItem.Presence, presence)) {
+					if (listItem != null && PresenceEquals(listItem.Presence, presence)) {
 						presenceComboBox.SelectedItem = listItem;
 						break;
 					}

@@ -41,7 +41,7 @@ namespace CalvaVan.IM.UI
 			try
 			{
 				value = Get(key);
-				return true;
+				return value != null;
 			}
 			catch
 			{

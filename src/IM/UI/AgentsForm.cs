@@ -223,7 +223,7 @@ namespace CalvaVan.IM.UI
 			{
 				try
 				{
-					Invoke(new Action2<string, DiscoItem>(AddAgentItem),
+					Invoke(new Action<string, DiscoItem>(AddAgentItem),
 						itemName, item);
 				}
 				catch (ObjectDisposedException)
@@ -414,8 +414,7 @@ namespace CalvaVan.IM.UI
 				}
 				catch (ArgumentException ex)
 				{
-					ArgumentException argEx = new ArgumentException(iq.From.Bare, ex);
-					Program.ErrorReporter.Store(argEx);
+					Program.ErrorReporter.Store(new ArgumentException(iq.From.Bare, ex));
 				}
 
 				IQ reg = (IQ)data;
@@ -612,7 +611,5 @@ namespace CalvaVan.IM.UI
 		{
 			m_rosterForm.DiscoverCommands(SelectedItem.Jid, this);
 		}
-
-		private delegate void Action2<T1, T2>(T1 t1, T2 t2);
 	}
 }

@@ -35,7 +35,7 @@ namespace CalvaVan.WindowsMobile
             {
                 // idFrom carries the notification's dwID, which is the key used in the shared
                 // dictionary.
-                case 78:	//WM_NOTIFY:
+                case WM_NOTIFY:
                     {
                         NMSHN in_msg = (NMSHN)Marshal.PtrToStructure(m.LParam, typeof(NMSHN));
                         NotificationEx notification;
@@ -70,20 +70,20 @@ namespace CalvaVan.WindowsMobile
                     }
                     break;
 
-                case 273:
+                case WM_COMMAND:
                     // The low word of wParam holds the soft key command built in SOFTKEYNOTIFY:
                     // bits 8 and up hold the id, and the low byte holds the key index. For
                     // example, 0x301 (769) gives id 3 and index 1.
                     uint wparam = (uint)((int)m.WParam & 0xFFFF);
-                    int handle = (int)wparam >> 8;
-                    byte result = (byte)(wparam & 0xFF);
+                    int id = (int)wparam >> 8;
+                    byte index = (byte)(wparam & 0xFF);
 
                     NotificationEx notification2;
-                    if (m_notifications.TryGetValue(handle, out notification2))
+                    if (m_notifications.TryGetValue(id, out notification2))
                     {
                         // Index 0 is the left soft key; any other value is treated as the right
                         // one.
-                        if (result == 0)
+                        if (index == 0)
                             notification2.OnSoftKeyClick(SoftKeyEventArgs.Left);
                         else
                             notification2.OnSoftKeyClick(SoftKeyEventArgs.Right);

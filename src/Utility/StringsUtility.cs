@@ -39,18 +39,17 @@ namespace CalvaVan.Utility
 
 		public static string ToBase64(string s)
 		{
-			char[] tmp = s.ToCharArray();
-			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(tmp);
+			char[] chars = s.ToCharArray();
+			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(chars);
 			return Convert.ToBase64String(bytes);
 		}
 
 		public static string FromBase64(string value)
 		{
-			byte[] tmp = Convert.FromBase64String(value);
-			char[] c = System.Text.Encoding.UTF8.GetChars(tmp);
+			byte[] bytes = Convert.FromBase64String(value);
+			char[] chars = System.Text.Encoding.UTF8.GetChars(bytes);
 
-			string result = new string(c);
-			return result;
+			return new string(chars);
 		}
 	}
 }

@@ -12,11 +12,11 @@ namespace CalvaVan.WindowsMobile
 			// Down/Up leave the box only when it is single-line; Right leaves only at the end of
 			// the text, Left only at the start, so caret movement inside the text still works.
 			if ((e.KeyCode == Keys.Down && !self.Multiline) || (e.KeyCode == Keys.Right && self.SelectionStart == self.Text.Length)) {
-				self.Parent.SelectNextControl((Control)sender, true, true, true, true);
+				self.Parent.SelectNextControl(self, true, true, true, true);
 				e.Handled = true;
 			}
 			else if ((e.KeyCode == Keys.Up && !self.Multiline) || (e.KeyCode == Keys.Left && self.SelectionStart == 0)) {
-				self.Parent.SelectNextControl((Control)sender, false, true, true, true);
+				self.Parent.SelectNextControl(self, false, true, true, true);
 				e.Handled = true;
 			}
 		}
@@ -25,11 +25,11 @@ namespace CalvaVan.WindowsMobile
 		{
 			Control self = (Control)sender;
 			if (e.KeyCode == Keys.Right) {
-				self.Parent.SelectNextControl((Control)sender, true, true, true, true);
+				self.Parent.SelectNextControl(self, true, true, true, true);
 				e.Handled = true;
 			}
 			else if (e.KeyCode == Keys.Left) {
-				self.Parent.SelectNextControl((Control)sender, false, true, true, true);
+				self.Parent.SelectNextControl(self, false, true, true, true);
 				e.Handled = true;
 			}
 		}

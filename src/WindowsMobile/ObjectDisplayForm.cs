@@ -37,8 +37,7 @@ namespace CalvaVan.WindowsMobile
 			AutoScroll = true;
 
 			measureGraphics = CreateGraphics();
-			// Margin starts at 0 here, so this scales only a value set later? No: it scales the
-			// current value, which is the default of the auto property.
+			// This scales the current value, which is the default of the auto property.
 			Margin *= measureGraphics.DpiX / defaultDpi;
 			labelHeight = MeasureHeight("Sample");
 		}

@@ -486,7 +486,7 @@ namespace CalvaVan.IM.UI
 			borderSize = Device.PlatformType == DevicePlatform.SmartphonePocketPC ? 0 : 1;
 			roster = new System.Windows.Forms.ListView();
 			roster.TabIndex = 0;
-			roster.Anchor = (AnchorStyles)(AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
+			roster.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			roster.HeaderStyle = System.Windows.Forms.ColumnHeaderStyle.None;
 			roster.Location = new System.Drawing.Point(- borderSize, presenceComboBox.Bottom - borderSize);
 			ColumnHeader header = new ColumnHeader();
@@ -716,11 +716,11 @@ namespace CalvaVan.IM.UI
 			else
 				return string.Format("{0:#.#}K", bytes / 1024.0);
 		}
-		long dots = 0;
+		long connectingBytes = 0;
 		private void Client_OnData(object sender, EventArgs e)
 		{
 			// The total of bytes sent and received drives the progress bar while connecting.
-			dots = Client.BytesReceived + Client.BytesSent;
+			connectingBytes = Client.BytesReceived + Client.BytesSent;
 			DisplayConnectingStatus();
 		}
 
@@ -734,7 +734,7 @@ namespace CalvaVan.IM.UI
 				// Scales bytes so far against the byte count of the last complete login. For
 				// example, with ConnectionBytes 6000 and 3000 bytes so far, the marker sits at
 				// 3000*30/6000 = 15 of 30 dots.
-				infoLabel.Text = string.Format("{0}\n{1}", ConnectingString(Client.ConnectionStatus), ProgressString(dots * DOTS_IN_LINE / Program.Account.ConnectionBytes, DOTS_IN_LINE));
+				infoLabel.Text = string.Format("{0}\n{1}", ConnectingString(Client.ConnectionStatus), ProgressString(connectingBytes * DOTS_IN_LINE / Program.Account.ConnectionBytes, DOTS_IN_LINE));
 			}
 		}
 
@@ -744,8 +744,7 @@ namespace CalvaVan.IM.UI
 			// of 30 draws the marker after 15 dots. The string is always total + 1 characters
 			// long.
 			progress %= total;
-			string text = new string('.', (int)progress) + '|' + new string('.', (int)(total - progress));
-			return text;
+			return new string('.', (int)progress) + '|' + new string('.', (int)(total - progress));
 		}
 
 		#endregion
@@ -767,7 +766,7 @@ namespace CalvaVan.IM.UI
 				RequestMail();
 			} else if (Client.ConnectionStatus == ConnectionStatus.Network || Client.ConnectionStatus == ConnectionStatus.Connecting) {
 				// A new connection attempt restarts the progress bar from zero.
-				dots = 0;
+				connectingBytes = 0;
 			}
 			previousStatus = Client.ConnectionStatus;
 
@@ -936,9 +935,9 @@ namespace CalvaVan.IM.UI
 			List<Jid> jids = new List<Jid>();
 
 			if (iq.Type == IqType.result) {
-				Element name = iq.Query;
-				if (name != null && name is DiscoItems) {
-					DiscoItems items = (DiscoItems)name;
+				Element query = iq.Query;
+				if (query != null && query is DiscoItems) {
+					DiscoItems items = (DiscoItems)query;
 					foreach (DiscoItem item in items.GetDiscoItems()) {
 						if (item.Jid != null) {
 							jids.Add(item.Jid);
@@ -1057,9 +1056,8 @@ namespace CalvaVan.IM.UI
 		public Image GetImage(ImageIndex index)
 		{
 			try {
-				int width = FixImageHeight(ownPresenceImage.Height);
-				Image result = (Image)resourceMan.GetObject(string.Format("{0}{1}", index, width), null);
-				return result;
+				int height = FixImageHeight(ownPresenceImage.Height);
+				return (Image)resourceMan.GetObject(string.Format("{0}{1}", index, height), null);
 			} catch {
 				return null;
 			}
@@ -1068,9 +1066,9 @@ namespace CalvaVan.IM.UI
 		/// Rounds down to a multiple of 16. For example, 20 gives 16 and 33 gives 32; anything
 		/// below 16 gives 0.
 		/// </summary>
-		private static int FixImageHeight(int width)
+		private static int FixImageHeight(int height)
 		{
-			return width / 16 * 16;
+			return height / 16 * 16;
 		}
 
 		/// <summary>
@@ -1078,8 +1076,7 @@ namespace CalvaVan.IM.UI
 		/// </summary>
 		private static string ConnectingString(ConnectionStatus status)
 		{
-			ConnectionStatus stat = status;
-			switch (stat) {
+			switch (status) {
 				case ConnectionStatus.Network:
 					return Strings.Get("NetworkLogon");
 				case ConnectionStatus.Connecting:
@@ -1133,15 +1130,15 @@ namespace CalvaVan.IM.UI
 				}
 			}
 			if (message is IQ && Program.Account.NewMailNotification) {
-				if (((Element)message).SelectSingleElement(typeof(NewMail)) != null) {
+				if (message.SelectSingleElement(typeof(NewMail)) != null) {
 					BeginInvoke(new MethodInvoker(RequestMail));
-				} else if (((Element)message).SelectSingleElement(typeof(Mailbox)) != null) {
-					Mailbox mb = (Mailbox)((Element)message).SelectSingleElement(typeof(Mailbox));
+				} else if (message.SelectSingleElement(typeof(Mailbox)) != null) {
+					Mailbox mb = (Mailbox)message.SelectSingleElement(typeof(Mailbox));
 					lastMailTime = mb.ResultTime;
 					// The mailbox reply is re-addressed to the server domain with the same
 					// resource, so it is routed to a chat keyed by that server JID.
 					message = new IQ(((IQ)message).Type, new Jid(null, message.From.Server, message.From.Resource), message.To);
-					((Node)message).AddChild(mb);
+					message.AddChild(mb);
 				}
 			}
 			// Vcards and presences refresh the roster row and any open chat before the message is
@@ -1641,8 +1638,7 @@ namespace CalvaVan.IM.UI
 				listItem.Text = string.Format("{0} ({1}/{2})", group == string.Empty ? Strings.Get("UntitledGroup") : group, online, total);
 				listItem.BackColor = groupBackColor;
 				bool collapsed = Program.Settings.CollapsedGroups.Contains(group);
-				// 5 and 6 are the GroupCollapsed and GroupExpanded image positions.
-				listItem.ImageIndex = collapsed ? 5 : 6;
+				listItem.ImageIndex = collapsed ? (int)ImageIndex.GroupCollapsed : (int)ImageIndex.GroupExpanded;
 				if (!newItem) {
 					roster.Items.Remove(listItem);
 				}
@@ -1927,15 +1923,15 @@ namespace CalvaVan.IM.UI
 		private void SendStream(object state)
 		{
 			FileTransfer ft = (FileTransfer)state;
-			string fo = FileTransfers[ft];
-			ft.SendStream(Client, File.OpenRead(fo));
+			string fileName = FileTransfers[ft];
+			ft.SendStream(Client, File.OpenRead(fileName));
 		}
 
 		public void file_Success(object sender, EventArgs e)
 		{
 			FileTransfer ft = (FileTransfer)sender;
 			FileTransfers.Remove(ft);
-			Jid contact = ((XmppPacket)ft.Offer).From;
+			Jid contact = ft.Offer.From;
 			if (!JabberConnection.JidComparer.Equals(contact, Client.MyJID)) {
 				if (IMForms.ContainsKey(contact)) {
 					IMForms[contact].UpdateSendMenu();

@@ -483,7 +483,7 @@ namespace CalvaVan.IM.UI
 			
 			// On one platform type the list has a one-pixel border. The roster is pushed out by
 			// that amount so the border falls outside the client area.
-			borderSize = Device.PlatformType == DevicePlatform.SmartphonePocketPC ? 0 : 1;
+			borderSize = Device.PlatformType == PlatformType.SmartPhone ? 0 : 1;
 			roster = new System.Windows.Forms.ListView();
 			roster.TabIndex = 0;
 			roster.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
@@ -1217,7 +1217,7 @@ namespace CalvaVan.IM.UI
 			// Sounds are at least MESSAGE_SOUND_MINIMUM_PAUSE (5) seconds apart; bursts of
 			// messages play one sound.
 			if (DateTime.Now.Subtract(lastSoundTime).TotalSeconds > MESSAGE_SOUND_MINIMUM_PAUSE) {
-				if (Device.PlatformType == DevicePlatform.SmartphonePocketPC) {
+				if (Device.PlatformType == PlatformType.SmartPhone) {
 					Sound.Play(NotificationClass.Default.WaveFile ?? "Default");
 				} else {
 					// On the other platform type, the sound comes from briefly showing an empty
@@ -1351,7 +1351,7 @@ namespace CalvaVan.IM.UI
 
 		private void AddNotification(XmppPacket message, bool show)
 		{
-			if (Device.PlatformType == DevicePlatform.SmartphonePocketPC) {
+			if (Device.PlatformType == PlatformType.SmartPhone) {
 				if (!IMForms.ContainsKey(message.From)) {
 					IMForms.Add(message.From);
 				}
@@ -1880,7 +1880,7 @@ namespace CalvaVan.IM.UI
 		private string GetFileName()
 		{
 			string fileName = null;
-			if (Device.PlatformType == DevicePlatform.SmartphonePocketPC) {
+			if (Device.PlatformType == PlatformType.SmartPhone) {
 				FileList fileList = new FileList();
 				fileList.Text = this.Text;
 				fileList.UpText = Strings.Get("Up");

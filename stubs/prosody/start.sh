@@ -6,7 +6,7 @@ set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 export NHIM_PROSODY_DATA=${NHIM_PROSODY_DATA:-/tmp/nhim-prosody}
 export NHIM_PROSODY_MODULES=$here
-mkdir -p "$NHIM_PROSODY_DATA"
+mkdir -p "$NHIM_PROSODY_DATA/mail"
 cfg="$here/prosody.cfg.lua"
 if [ -f "$NHIM_PROSODY_DATA/prosody.pid" ] && kill -0 "$(cat "$NHIM_PROSODY_DATA/prosody.pid")" 2>/dev/null; then
 	exit 0

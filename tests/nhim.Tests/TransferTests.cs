@@ -189,7 +189,6 @@ namespace CalvaVan.Tests
 			string user = Sandbox.NewUser();
 			string dir = Path.Combine(Environment.GetEnvironmentVariable("NHIM_PROSODY_DATA") ?? "/tmp/nhim-prosody", "mail");
 			string list = Path.Combine(dir, user + ".txt");
-			Directory.CreateDirectory(dir);
 			long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
 			File.WriteAllText(list, (now - 60000) + " carol@example.org Hello\n" + (now - 30000) + " dave@example.org Lunch\n");
 			try {

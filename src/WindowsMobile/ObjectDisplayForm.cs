@@ -236,6 +236,8 @@ namespace CalvaVan.WindowsMobile
 
 		protected static void SetControlValue(Control control, Type valueType, object value)
 		{
+			// A Nullable<enum> takes the path of its enum.
+			Type enumType = Nullable.GetUnderlyingType(valueType) ?? valueType;
 			if (valueType.Equals(typeof(string)))
 			{
 				control.Text = (string)value;
@@ -270,12 +272,12 @@ namespace CalvaVan.WindowsMobile
 			{
 				((CheckBox)control).Checked = (bool)value;
 			}
-			else if ((Nullable.GetUnderlyingType(valueType) ?? valueType).IsEnum)
+			else if (enumType.IsEnum)
 			{
 				// The selected index is the value's position among the enum's public fields,
 				// assuming that matches the combo's item order; a null value selects the null
 				// entry of a Nullable<enum>, after them.
-				FieldInfo[] fields = (Nullable.GetUnderlyingType(valueType) ?? valueType).GetFields(BindingFlags.Static | BindingFlags.Public);
+				FieldInfo[] fields = enumType.GetFields(BindingFlags.Static | BindingFlags.Public);
 				object[] fieldValues = new object[fields.Length + 1];
 				for (int i = 0; i < fields.Length; i++)
 					fieldValues[i] = fields[i].GetValue(null);
